@@ -1,0 +1,42 @@
+using ImageMagick;
+
+using Brasatro.Core.Abstractions;
+
+namespace Brasatro.Imaging.Saving;
+
+public sealed class TiffImageSaver : IImageSaver
+{
+    public const uint DeflateQuality = 60;
+
+    internal TiffImageSaver()
+    {
+    }
+
+    public async Task SaveAsync(IImageBuffer buffer, string path, EncodeOptions options)
+    {
+        if (buffer is not PixelBuffer pixels) throw new NotSupportedException($"{nameof(TiffImageSaver)} only supports buffers produced by this project's loaders.");
+
+        using MagickImage image = new(MagickColors.Black, (uint)buffer.Width, (uint)buffer.Height);
+        image.Alpha(AlphaOption.Remove);
+        image.GetPixels().SetPixels(pixels.Pixels);
+
+        // Any depth other than 8 becomes 16 here, where the ImageIO path refuses it.
+        image.Depth = (uint)(options.TiffDepth == 8 ? 8 : 16);
+        // Zip and any unlisted value both map to Deflate.
+        image.Settings.Compression = options.TiffCompression switch
+        {
+            TiffCompression.Lzw  => CompressionMethod.LZW,
+            TiffCompression.None => CompressionMethod.NoCompression,
+            _                    => CompressionMethod.Zip
+        };
+
+        // Only Deflate uses quality. TiffQuality turns level 6 into 60.
+        if (options.TiffCompression is TiffCompression.Zip) image.Quality = options.TiffQuality;
+
+        // Horizontal differencing of neighbouring samples before LZW or Deflate, which usually
+        // shrinks continuous-tone scans.
+        image.Settings.SetDefine("tiff:predictor", "horizontal");
+
+        await image.WriteAsync(path, MagickFormat.Tiff);
+    }
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace Brasatro.Gui;
+
+public partial class MainView : UserControl
+{
+}

@@ -1,0 +1,7 @@
+using Brasatro.Core.Api;
+
+namespace Brasatro.Core.ColorTransform;
+
+/// <summary>The boundary between the unexposed rebate and the exposed image area (spec §9.1).</summary>
+public sealed record RebateDetection(
+    IReadOnlyList<RebateBand> Bands, PixelRect Interior, FilmBase? FilmBase);
