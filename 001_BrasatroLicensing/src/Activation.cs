@@ -107,7 +107,7 @@ public sealed class Activation
         // Adopt receives the licence element's raw JSON text. The verdict comes from the local
         // check, not from the HTTP status.
         var state = _local.Adopt(said.GetRawText());
-        return state.Status != LicenseStatus.Valid
+        return state.Status != LicenseStatus.Licensed
             ? new ActivationOutcome.Refused("license_not_accepted", state.Description)
             : new ActivationOutcome.Activated(state);
     }

@@ -103,7 +103,7 @@ public sealed partial class DensityCache
         try
         {
             var pair = await new NormalizedFrameLoader().LoadDensityAsync(path);
-            var result = pair.density;
+            var result = pair.Density;
             var (width, height) = key.Dimensions;
             // Long arithmetic keeps width*height*3 from overflowing. A 6000x4000 key expects
             // 72,000,000 floats.

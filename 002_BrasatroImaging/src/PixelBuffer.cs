@@ -35,7 +35,7 @@ public sealed class PixelBuffer : IImageBuffer
     /// </summary>
     public static ushort Widened(byte level) => (ushort)(level * 0x101);
 
-    public (ushort r, ushort g, ushort b) GetPixel(int x, int y)
+    public (ushort R, ushort G, ushort B) GetPixel(int x, int y)
     {
         // In a 4000-wide frame, (10, 2) starts at (2*4000 + 10)*3 = 24030. No bounds check is made
         // beyond the array's own.

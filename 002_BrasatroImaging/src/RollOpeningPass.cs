@@ -20,7 +20,7 @@ public sealed record RollPassOptions
     /// <see cref="CalibrationPairDecode.AheadOfThePass"/>, the default, derives the correction first,
     /// through the roll's own <see cref="RollFolder.LoadCorrectionAsync"/>, and then corrects and
     /// analyses each frame as soon as it decodes.
-    /// <see cref="CalibrationPairDecode.AfterTheCollection"/> is the reference: the frames and the
+    /// <see cref="CalibrationPairDecode.InsideThePass"/> is the reference: the frames and the
     /// pair's two files are decoded first, then the correction is derived and the frames analysed.
     /// </summary>
     public CalibrationPairDecode Pair { get; init; } = CalibrationPairDecode.AheadOfThePass;

@@ -87,7 +87,7 @@ public static class ContactSheetRun
 		// Full rather than active area: the invert oracle samples the same area as
 		// the contact analysis it mirrors, so the boxless scan the edit screen shows
 		// (which the manual export wants) can differ from these cells.
-		var native = (await session.LoadFullAsync(index, cancellationToken: cancellationToken)).Native();
+		var native = (await session.LoadFullAsync(index, false, cancellationToken)).Native();
 		return native.Oriented;
 	}
 

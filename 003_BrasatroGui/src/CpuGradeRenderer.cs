@@ -21,8 +21,8 @@ public sealed class CpuGradeRenderer : IGradeRenderer
 		return Task.Run<WriteableBitmap?>(() => RenderPreview(frame, parameters, width, height));
 	}
 
-	public Task<PixelBuffer> RenderForSaveAsync(DensityFrame frame, RenderParameters parameters, CancellationToken cancellationToken = default) =>
-		Task.Run(() => RenderForSave(frame, parameters));
+	public Task<PixelBuffer?> RenderForSaveAsync(DensityFrame frame, RenderParameters parameters, CancellationToken cancellationToken = default) =>
+		Task.Run<PixelBuffer?>(() => RenderForSave(frame, parameters));
 
 	/// <summary>
 	/// The destination 16-bit pixels for a full-resolution render.
@@ -93,7 +93,7 @@ public sealed class CpuGradeRenderer : IGradeRenderer
 	/// Normalization then print model then encoding for one pixel, by the printer
 	/// model.
 	/// </summary>
-	private static (ushort R, ushort G, ushort B) Grade(double densityR, double densityG, double densityB, DensityBounds bounds, PrintLut lut)
+	internal static (ushort R, ushort G, ushort B) Grade(double densityR, double densityG, double densityB, DensityBounds bounds, PrintLut lut)
 	{
 		var tone = NormalizedTone.FromDensity(new Density(densityR, densityG, densityB), bounds);
 		return (Count(lut.Print(tone.R)), Count(lut.Print(tone.G)), Count(lut.Print(tone.B)));
@@ -108,7 +108,7 @@ public sealed class CpuGradeRenderer : IGradeRenderer
 	/// Bilinear density at a fractional source location, edge-clamped. Interpolation
 	/// is over density, deliberately.
 	/// </summary>
-	private static (double R, double G, double B) SampleBilinear(float[] buffer, int srcWidth, int srcHeight, double x, double y)
+	internal static (double R, double G, double B) SampleBilinear(float[] buffer, int srcWidth, int srcHeight, double x, double y)
 	{
 		var x0 = (int)Math.Floor(x);
 		var y0 = (int)Math.Floor(y);

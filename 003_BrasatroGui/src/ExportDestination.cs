@@ -7,6 +7,9 @@ namespace Brasatro.Gui;
 // without touching the disk.
 public sealed record ResolvedDestination(string Folder, DestinationFallback FellBack);
 
+/// <summary>Why the remembered folder was not used: it was not, it is missing, or it is the roll itself.</summary>
+public enum DestinationFallback { None, Missing, RollFolder }
+
 public static class ExportDestination
 {
     public const string RollFolderRefusal =

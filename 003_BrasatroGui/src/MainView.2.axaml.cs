@@ -145,7 +145,7 @@ public partial class MainView : UserControl
         LicenseText.Foreground = StatusErrorBrush;
         // Without an activation service the user is told how else to get a licence, except when
         // the server is unknown, where the description stands alone.
-        LicenseText.Text = _activation.IsConfigured || _license.Status is LicenseStatus.UnknownServer
+        LicenseText.Text = _activation.IsConfigured || _license.Status is LicenseStatus.UntrustedKey
             ? _license.Description
             : _license.Description + " This build has no activation service to reach. "
                 + "Reply to your purchase receipt and we will send you a licence file.";

@@ -12,12 +12,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using SkiaSharp;
 using Brasatro.Core.ColorTransform;
-using Brasatro.Core.Contacts;
-using Brasatro.Core.Imaging;
 using Brasatro.Core.Licensing;
-using Brasatro.Core.Pipeline;
-using Brasatro.Core.Rendering;
-using Brasatro.Imaging.RawLoader;
 using Brasatro.Licensing;
 using Button = Avalonia.Controls.Button;
 using Control = Avalonia.Controls.Control;
@@ -96,7 +91,7 @@ public partial class MainView : UserControl
         {
             summary = await ExportRun.RunAsync(roll, pickedFrames, _renderer,
                 settings.PositiveFormat(permit), settings.Options, destination,
-                allFramesVisible: false, progress, stopToken, renderCancel.Token);
+                populateCache: false, progress, stopToken, renderCancel.Token);
         }
         catch (Exception e)
         {

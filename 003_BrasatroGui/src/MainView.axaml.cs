@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using Brasatro.Gui.Decoding;
-using Brasatro.Gui.Rendering;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -18,11 +16,8 @@ using Brasatro.Core.ColorTransform;
 using Brasatro.Core.Licensing;
 using Avalonia.Controls.Primitives;
 using Brasatro.Imaging.Loading;
-using Brasatro.Gui.Activation;
-using Brasatro.Gui.Saving;
 using Brasatro.Imaging.Saving;
 using Brasatro.Imaging;
-using Brasatro.Gui.Updating;
 using Brasatro.Licensing;
 
 namespace Brasatro.Gui;
@@ -130,7 +125,7 @@ public partial class MainView : Avalonia.Controls.UserControl
         OpenButton.Click += async (_, _) => await OpenAndLoadAsync();
         OpenFolderButton.Click += async (_, _) => await OpenRollAsync();
         SaveButton.Click += async (_, _) => await SaveAsync();
-        ExportButton.Click += async (_, _) => await ExportAsync();
+        ExportButton.Click += async (_, _) => await RunExportAsync();
         ContactSheetButton.Click += async (_, _) => await ContactSheetAsync();
         PickAllButton.Click += (_, _) => SetEveryVerdict(true);
         ClearVerdictsButton.Click += (_, _) => SetEveryVerdict(false);
@@ -194,6 +189,7 @@ public partial class MainView : Avalonia.Controls.UserControl
             Console.WriteLine("[Render] live view unavailable, rendering previews: " + unavailable);
 
         WireContactStrip();
+        ShowRecentRolls();
         WireShortcuts();
         ShowDecoder(null);
         RenderEmpty();
@@ -243,7 +239,7 @@ public partial class MainView : Avalonia.Controls.UserControl
         return (RollLocation.OfPath(path), System.IO.Path.GetFileName(path.TrimEnd(System.IO.Path.DirectorySeparatorChar)));
     }
 
-    private void LendRollFiles(IDensityFileSource files)
+    private void LendRollFiles(IDensityFileSource? files)
     {
         _transport.Files = files;
     }

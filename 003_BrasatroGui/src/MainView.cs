@@ -91,6 +91,7 @@ public partial class MainView : UserControl
         // leaves a half-open roll behind.
         _session = session;
         _state.Opened(true);
+        RememberRoll(name, session.Folder);
 
         ShowDecoder(session.DecoderDescription, session.DecoderReason);
         BuildContactStrip(session);
@@ -110,7 +111,7 @@ public partial class MainView : UserControl
         return target < 0 || target >= session.Frames.Count ? Task.CompletedTask : MoveToAsync(target, delta);
     }
 
-    async Task MoveToAsync(int index, int delta)
+    async Task MoveToAsync(int index, int delta = 0)
     {
         // The index is checked again because the roll may have closed or changed between the key
         // press and this call.
@@ -179,7 +180,7 @@ public partial class MainView : UserControl
 
         // The load ends only after the first render, so the dock stays held while the preview is
         // still blank.
-        _state.EndLoad(load, loaded: true);
+        _state.EndLoad(load, shown: true);
         PaintDock();
     }
 
@@ -321,12 +322,12 @@ public partial class MainView : UserControl
 
         var settings = await this.ShowDialogAsync<ExportSettings?>(ExportDialog.For(new(
             Verb: verb,
-            Initial: _exportSettings,
-            Destination: DestinationOfferFor(session, photos),
-            Collisions: (format, destination) =>
+            Settings: _exportSettings,
+            Destinations: DestinationOfferFor(session, photos),
+            CountCollisions: (format, destination) =>
                 DestinationAt(destination) is { } folder
                     ? ExportRun.CountCollisions(session, frames, ExportSettings.FormatFor(format, permit), folder) : 0,
-            TotalFrames: frames.Count)));
+            FrameCount: frames.Count)));
         // A cancelled dialog leaves the remembered settings as they were.
         if (settings is not { } chosen) return null;
 
@@ -343,10 +344,10 @@ public partial class MainView : UserControl
     DestinationOffer DestinationOfferFor(ISession session, Destination.Photos? photos)
         => new(
             RollFolder: session.RollFolder,
-            RollPositives: session.PositivesFolder,
-            PickFolderAsync: PickDestinationPathAsync,
+            DefaultDestination: session.PositivesFolder,
+            PickFolder: PickDestinationPathAsync,
             FolderAt: DestinationAt,
-            Photos: photos?.Album);
+            PhotosAlbum: photos?.Album);
 
     /// <summary>
     /// Where the chosen settings write on this roll: Photos when chosen and available, else the
@@ -389,9 +390,9 @@ public partial class MainView : UserControl
 
         var photos = PhotosFor(session);
         var chosen = await this.ShowDialogAsync<ExportSettings?>(ContactSheetDialog.For(new(
-            Initial: _exportSettings,
-            Destination: DestinationOfferFor(session, photos),
-            TotalFrames: session.Frames.Count)));
+            Settings: _exportSettings,
+            Destinations: DestinationOfferFor(session, photos),
+            FrameCount: session.Frames.Count)));
         if (chosen is null) return;
 
         var destination = DestinationFor(chosen, session, photos);
@@ -632,13 +633,13 @@ public partial class MainView : UserControl
         catch (Exception failed)
         {
             // A stale failure shows nothing; only a turn still current reports an error.
-            var remaining = _state.EndTurn(epoch, completed: false);
+            var remaining = _state.EndTurn(epoch, turned: false);
             PaintDock();
             if (remaining) RenderFailed(failed.Message);
             return;
         }
 
-        var completed = _state.EndTurn(epoch, completed: true);
+        var completed = _state.EndTurn(epoch, turned: true);
         PaintDock();
         if (!completed)
         {
@@ -738,7 +739,7 @@ public partial class MainView : UserControl
         }
         catch (Exception failed)
         {
-            if (_state.EndPreview(preview.Epoch, completed: false))
+            if (_state.EndPreview(preview.Epoch, landed: false))
                 RenderFailed(failed.Message);
             return false;
         }
@@ -793,7 +794,7 @@ public partial class MainView : UserControl
             }
             catch (Exception failed)
             {
-                if (_state.EndPreview(preview.Epoch, completed: false))
+                if (_state.EndPreview(preview.Epoch, landed: false))
                     RenderFailed(failed.Message);
                 return false;
             }
@@ -803,7 +804,7 @@ public partial class MainView : UserControl
 
         // A stale bake is released rather than shown, so a later frame's picture is never
         // overwritten.
-        if (!_state.EndPreview(preview.Epoch, completed: true))
+        if (!_state.EndPreview(preview.Epoch, landed: true))
         {
             baked?.Release();
             return false;

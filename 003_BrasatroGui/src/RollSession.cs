@@ -92,7 +92,7 @@ public sealed class RollFrame
     /// <summary>The rebate measurement, when there was one to make.</summary>
     public ContactFrame? Contact { get; }
     public FrameAdjustments Adjustments { get; internal set; }
-    public (double Black, double White) Auto { get; internal set; }
+    public (double Contrast, double Exposure) Auto { get; internal set; }
     public FrameGeometry Geometry { get; internal set; }
     public Verdict Verdict { get; internal set; }
 }

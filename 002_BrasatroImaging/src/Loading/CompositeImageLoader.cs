@@ -28,7 +28,7 @@ public sealed class CompositeImageLoader : IImageLoader {
   /// </summary>
   public bool DecodesInParallel => _raw.DecodesInParallel;
 
-  public Task<IImageBuffer> LoadAsync(string path, DecodeSettings decode) {
+  public Task<PixelBuffer> LoadAsync(string path, DecodeSettings decode) {
     // Lower-cased so ".JPG" and ".Tiff" match the list; with no extension this is empty and routes
     // to raw.
     var ext = Path.GetExtension(path).ToLowerInvariant();

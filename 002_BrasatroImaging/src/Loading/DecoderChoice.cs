@@ -93,7 +93,7 @@ public static class DecoderChoice
 				Route(facts.NewCoreImageLoader(facts.Transforms), facts.NewStandardLoader()),
 				standardReader ?? facts.CoreImageDecoder(),
 				decision.Reason)
-			: new(Decoder.LibRaw, Route(LibRawEngine.NewLoader(adjustColourNegatives: true),
+			: new(Decoder.LibRaw, Route(LibRawEngine.NewLoader(preferLibRaw: true),
 				facts.NewStandardLoader()),
 				standardReader ?? $"{LibRawEngine.Decoder} ({LibRawEngine.Name})",
 				decision.Reason);

@@ -27,7 +27,7 @@ public sealed class MagickRawImageLoader : IImageLoader
 
         // Rotates the pixels to their stored orientation before they are read out.
         image.AutoOrient();
-        image.Alpha(AlphaOption.Remove);
+        image.Alpha(AlphaAction.Remove);
 
         var pixels = image.GetPixels().ToShortArray(PixelMapping.RGB)
             ?? throw new IOException($"ImageMagick returned no pixel data for '{path}'.");

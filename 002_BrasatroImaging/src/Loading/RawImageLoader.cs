@@ -21,7 +21,7 @@ public sealed class RawImageLoader : IImageLoader {
   public static string Engine => LibRawLoads.Value ? "libraw_r" : "Magick.NET";
 
   /// <summary>Human-readable identifier of the raw decode engine used.</summary>
-  public static string Decoder => LibRawLoads.Value ? LibRawImageLoader.Decoder : MagickRawImageLoader.Decoder;
+  public static string Decoder => LibRawLoads.Value ? new LibRawImageLoader().Decoder : MagickRawImageLoader.Decoder;
 
   /// <summary>
   /// Follows whichever engine was picked at construction, so it can differ between LibRaw and
@@ -43,7 +43,7 @@ public sealed class RawImageLoader : IImageLoader {
       : new MagickRawImageLoader();
   }
 
-  public Task<IImageBuffer> LoadAsync(string path, DecodeSettings decode)
+  public Task<PixelBuffer> LoadAsync(string path, DecodeSettings decode)
     => _engine.LoadAsync(path, decode);
 
 }

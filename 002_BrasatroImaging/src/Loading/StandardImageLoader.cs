@@ -15,7 +15,7 @@ public sealed class StandardImageLoader : IImageLoader
  {
  using var image = Read(path);
  // Removing alpha leaves three channels to match the RGB mapping.
- image.Alpha(AlphaOption.Remove);
+ image.Alpha(AlphaAction.Remove);
  var pixels = image.GetPixels().ToShortArray(PixelMapping.RGB) ?? throw new IOException("ImageMagick returned no pixel data for '" + path + "'.");
  return Task.FromResult(new PixelBuffer((int)image.Width, (int)image.Height, pixels));
  }

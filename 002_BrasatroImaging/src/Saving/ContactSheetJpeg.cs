@@ -24,8 +24,8 @@ internal static class ContactSheetJpeg
     private static async Task WriteMagickAsync(PixelBuffer page, string path)
     {
         using MagickImage image = new(MagickColors.Black, (uint)page.Width, (uint)page.Height);
-        image.Alpha(AlphaOption.Remove);
-        image.GetPixels().SetPixels(page.Pixels);
+        image.Alpha(AlphaAction.Remove);
+        image.ImportPixels(System.Runtime.InteropServices.MemoryMarshal.AsBytes(page.Pixels), new PixelImportSettings((uint)page.Width, (uint)page.Height, StorageType.Short, PixelMapping.RGB));
 
         image.Quality = Quality;
         // Tags the page at 300 pixels per inch, so a 2400-pixel-wide sheet prints 8 inches wide.
@@ -44,7 +44,7 @@ internal static class ContactSheetJpeg
         fixed (ushort* p = &page.Pixels.GetPinnableReference())
         {
             // ImageIO takes quality as a fraction, so 92 goes in as 0.92.
-            int err = ImageIONative.ur_io_write(path, "jpeg", page.Width, page.Height, p, bits: 8, compression: 0, quality: Quality / 100.0, pixelsPerInch: PixelsPerInch);
+            int err = ImageIONative.ur_io_write(path, "jpeg", page.Width, page.Height, p, depth: 8, compression: 0, quality: Quality / 100.0, ppi: PixelsPerInch);
 
             if (err != 0) throw new IOException($"ImageIO could not write '{path}' ({err})");
         }

@@ -46,14 +46,14 @@ internal sealed record ImageIOEncoding
 
         int compression = options.TiffCompression switch
         {
-            TiffCompression.Zip  => Deflate,
+            TiffCompression.Deflate => Deflate,
             TiffCompression.Lzw  => Lzw,
             TiffCompression.None => NoCompression,
             _ => throw Refused($"TIFF compression {options.TiffCompression}")
         };
 
         // Refused rather than written at ImageIO's own level: the slider would be doing nothing.
-        if (options.TiffCompression is TiffCompression.Zip && options.TiffDeflateLevel != DeflateLevel) throw Refused($"deflate level {options.TiffDeflateLevel}; it deflates at {DeflateLevel} only");
+        if (options.TiffCompression is TiffCompression.Deflate && options.TiffDeflateLevel != DeflateLevel) throw Refused($"deflate level {options.TiffDeflateLevel}; it deflates at {DeflateLevel} only");
 
         // The quality is 0 because TIFF carries no quality here, and the deflate level is fixed.
         return new ImageIOEncoding("tiff", options.TiffDepth, compression, quality: 0);
@@ -112,7 +112,7 @@ public sealed class ImageIOImageSaver : IImageSaver
         fixed (ushort* p = &buffer.Pixels.GetPinnableReference())
         {
             // Passes 0 pixels per inch, where the contact sheet passes 300.
-            int err = ImageIONative.ur_io_write(path, encoding.Format, buffer.Width, buffer.Height, p, encoding.Depth, encoding.Compression, encoding.Quality, pixelsPerInch: 0);
+            int err = ImageIONative.ur_io_write(path, encoding.Format, buffer.Width, buffer.Height, p, encoding.Depth, encoding.Compression, encoding.Quality, ppi: 0);
 
             if (err != 0) throw new IOException($"ImageIO could not write '{path}' ({err})");
         }

@@ -15,8 +15,8 @@ public sealed class JpegImageSaver : IImageSaver
         if (buffer is not PixelBuffer pixels) throw new NotSupportedException($"{nameof(JpegImageSaver)} only supports buffers produced by this project's loaders.");
 
         using MagickImage image = new(MagickColors.Black, (uint)buffer.Width, (uint)buffer.Height);
-        image.Alpha(AlphaOption.Remove);
-        image.GetPixels().SetPixels(pixels.Pixels);
+        image.Alpha(AlphaAction.Remove);
+        image.ImportPixels(System.Runtime.InteropServices.MemoryMarshal.AsBytes(pixels.Pixels), new PixelImportSettings((uint)buffer.Width, (uint)buffer.Height, StorageType.Short, PixelMapping.RGB));
 
         // Clamped rather than refused, unlike the ImageIO path, so 0 writes at 1 and 150 writes at
         // 100.

@@ -20,8 +20,8 @@ public sealed class PngImageSaver : IImageSaver
         if (buffer is not PixelBuffer pixels) throw new NotSupportedException($"unsupported buffer type: {buffer.GetType().Name}");
 
         using MagickImage image = new(MagickColors.Black, (uint)buffer.Width, (uint)buffer.Height);
-        image.Alpha(AlphaOption.Remove);
-        image.GetPixels().SetPixels(pixels.Pixels);
+        image.Alpha(AlphaAction.Remove);
+        image.ImportPixels(System.Runtime.InteropServices.MemoryMarshal.AsBytes(pixels.Pixels), new PixelImportSettings((uint)buffer.Width, (uint)buffer.Height, StorageType.Short, PixelMapping.RGB));
 
         image.Depth = 16;
         image.Settings.Compression = CompressionMethod.Zip;

@@ -17,8 +17,8 @@ public sealed class TiffImageSaver : IImageSaver
         if (buffer is not PixelBuffer pixels) throw new NotSupportedException($"{nameof(TiffImageSaver)} only supports buffers produced by this project's loaders.");
 
         using MagickImage image = new(MagickColors.Black, (uint)buffer.Width, (uint)buffer.Height);
-        image.Alpha(AlphaOption.Remove);
-        image.GetPixels().SetPixels(pixels.Pixels);
+        image.Alpha(AlphaAction.Remove);
+        image.ImportPixels(System.Runtime.InteropServices.MemoryMarshal.AsBytes(pixels.Pixels), new PixelImportSettings((uint)buffer.Width, (uint)buffer.Height, StorageType.Short, PixelMapping.RGB));
 
         // Any depth other than 8 becomes 16 here, where the ImageIO path refuses it.
         image.Depth = (uint)(options.TiffDepth == 8 ? 8 : 16);
@@ -31,7 +31,7 @@ public sealed class TiffImageSaver : IImageSaver
         };
 
         // Only Deflate uses quality. TiffQuality turns level 6 into 60.
-        if (options.TiffCompression is TiffCompression.Zip) image.Quality = options.TiffQuality;
+        if (options.TiffCompression is TiffCompression.Deflate) image.Quality = options.TiffQuality;
 
         // Horizontal differencing of neighbouring samples before LZW or Deflate, which usually
         // shrinks continuous-tone scans.

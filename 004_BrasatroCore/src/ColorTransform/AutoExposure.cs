@@ -47,7 +47,7 @@ public static class AutoExposure
 
     /// <summary>
     /// The exposure with which a textural range <paramref name="texturalRange"/> (the
-    /// <see cref="FrameAnalysis.TexturalLumaRange"/>, the textural-zone log-luma spread) maps to
+    /// <see cref="NormalizationAnalyzer.MeasureTexturalRange"/>, the textural-zone log-luma spread) maps to
     /// <see cref="TargetTexturalRatio"/>, eased toward <see cref="NominalGradeR"/> by
     /// <see cref="AdaptationStrength"/>.
     /// </summary>

@@ -55,8 +55,8 @@ public sealed record ContactFrame : IDensitySource
     public FilmBase FilmBase => Analysis.FilmBase;
 
     /// <summary>The reduced size that <see cref="FromAnalysis"/> produces for an interior of this size, or
-    /// null for an interior with no pixels. Exposed so the pipeline's memory budget can be checked before
-    /// the buffer is allocated.</summary>
+    /// null when it needs no reduction (the frame keeps the interior's own size). Exposed so the
+    /// pipeline's memory budget can be checked before the buffer is allocated.</summary>
     public static (int Width, int Height)? SizeFor(PixelRect crop, int longEdgeCap = LongEdgeCap) =>
         DensityReduction.SizeFor(crop, longEdgeCap);
 
@@ -68,9 +68,9 @@ public sealed record ContactFrame : IDensitySource
         int longEdgeCap = LongEdgeCap)
     {
         var crop = analysis.Interior;
-        // An interior with no pixels has no reduced size. It returns here, before any buffer is
-        // allocated.
-        if (SizeFor(crop, longEdgeCap) is not (int width, int height))
+        // An interior within the cap is kept at its own size; one with no pixels returns here,
+        // before any buffer is allocated.
+        if ((SizeFor(crop, longEdgeCap) ?? (crop.Width, crop.Height)) is not (int width and > 0, int height and > 0))
         {
             return null!;
         }

@@ -2,7 +2,7 @@ namespace Brasatro.Core.ColorTransform;
 
 /// <summary>
 /// The per-channel extrema of a frame's usable interior (negative side), reported by
-/// <see cref="FrameAnalyzer"/>: <see cref="Floor"/> holds each channel's minimum and
+/// <see cref="FrameAnalysis"/>: <see cref="Floor"/> holds each channel's minimum and
 /// <see cref="Ceiling"/> each channel's maximum. These are not the extrema of the single
 /// luminance channel.
 /// </summary>

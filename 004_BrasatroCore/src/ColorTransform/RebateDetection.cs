@@ -1,5 +1,3 @@
-using Brasatro.Core.Api;
-
 namespace Brasatro.Core.ColorTransform;
 
 /// <summary>The boundary between the unexposed rebate and the exposed image area (spec §9.1).</summary>

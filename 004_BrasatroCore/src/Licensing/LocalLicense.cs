@@ -66,9 +66,9 @@ public sealed class LocalLicense(
             fileContents,
             new LicenseCheckRequest(trustedKeys, productLine, now(), store.ReadHighWaterMark()));
 
-        // Anything short of Valid is handed back as it stands. The stored file is untouched, and
+        // Anything short of Licensed is handed back as it stands. The stored file is untouched, and
         // since Current is never reached, the mark does not move either.
-        if (candidate.Status != LicenseStatus.Valid)
+        if (candidate.Status != LicenseStatus.Licensed)
         {
             return candidate;
         }
