@@ -22,7 +22,7 @@ public sealed class TiffImageSaver : IImageSaver
 
         // Any depth other than 8 becomes 16 here, where the ImageIO path refuses it.
         image.Depth = (uint)(options.TiffDepth == 8 ? 8 : 16);
-        // Zip and any unlisted value both map to Deflate.
+        // Deflate and any unlisted value both map to Zip.
         image.Settings.Compression = options.TiffCompression switch
         {
             TiffCompression.Lzw  => CompressionMethod.LZW,
