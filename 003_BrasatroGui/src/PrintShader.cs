@@ -69,16 +69,8 @@ public sealed class PrintShader
 	private SKImage? _table;
 	private bool _released;
 
-	/// <summary>Uploads nothing yet: the density is wrapped as a half-float image Skia hands to the GPU when drawn.</summary>
-	public PrintShader(DisplayDensity density)
-	{
-		_density = density;
-		if (density.Width > 0 && density.Height > 0)
-		{
-			var info = new SKImageInfo(density.Width, density.Height, SKColorType.RgbaF16, SKAlphaType.Premul);
-			_image = SKImage.FromPixelCopy(info, MemoryMarshal.AsBytes(density.Pixels.AsSpan()), density.Width * 8);
-		}
-	}
+	/// <summary>Holds the density; nothing is copied until the first draw asks for it.</summary>
+	public PrintShader(DisplayDensity density) => _density = density;
 
 	public int Width => _density.Width;
 	public int Height => _density.Height;
@@ -92,7 +84,7 @@ public sealed class PrintShader
 	{
 		lock (_lock)
 		{
-			if (_released || _image is null || destination.Width <= 0 || destination.Height <= 0) return;
+			if (_released || Width <= 0 || Height <= 0 || destination.Width <= 0 || destination.Height <= 0) return;
 			var (lut, table) = PrintFor(parameters, gpu is not null);
 			if (gpu is null || table is null || !DrawShaded(canvas, parameters.Bounds, lut, table, destination))
 			{
@@ -167,6 +159,9 @@ public sealed class PrintShader
 	private bool DrawShaded(SKCanvas canvas, DensityBounds bounds, PrintLut lut, SKImage table, SKRect destination)
 	{
 		if (Effect.Value.Effect is not { } effect) return false;
+		// Half floats as stored, which Skia uploads to the GPU once and keeps while the image lives.
+		_image ??= SKImage.FromPixelCopy(new SKImageInfo(Width, Height, SKColorType.RgbaF16, SKAlphaType.Premul),
+			MemoryMarshal.AsBytes(_density.Pixels.AsSpan()), Width * 8);
 		var (r, g, b) = PrintLut.Stretch(bounds);
 		var uniforms = new SKRuntimeEffectUniforms(effect)
 		{
@@ -178,7 +173,7 @@ public sealed class PrintShader
 			{ "tone", new[] { (float)lut.ToneLow, (float)(lut.ToneHigh - lut.ToneLow), lut.Values.Length - 1f } },
 			{ "tableWidth", (float)TableWidth },
 		};
-		using var densityShader = _image!.ToShader(SKShaderTileMode.Clamp, SKShaderTileMode.Clamp);
+		using var densityShader = _image.ToShader(SKShaderTileMode.Clamp, SKShaderTileMode.Clamp);
 		using var tableShader = table.ToShader(SKShaderTileMode.Clamp, SKShaderTileMode.Clamp);
 		var children = new SKRuntimeEffectChildren(effect)
 		{

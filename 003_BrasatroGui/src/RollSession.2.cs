@@ -192,8 +192,8 @@ public sealed class RollSession : ISession, IDisposable, IDensityFileSource
                     }),
             new RollPassOptions
             {
-                // A Roll's calibration pair is decoded full size
-                Pair = CalibrationPairDecode.Full,
+                // A Roll's calibration pair is decoded full size, ahead of the pass
+                Pair = CalibrationPairDecode.AheadOfThePass,
                 Progress = progress is null ? null : new PassProgress(progress),
             },
             cancellationToken);
