@@ -108,7 +108,8 @@ public sealed class DialFace : Control
 		var range = Maximum - Minimum;
 		var turned = startValue + (e.GetPosition(this).X - startX) / Travel * range;
 		var value = Math.Abs(turned - Detent) / range * Travel <= Catch ? Detent
-			: Step > 0 ? Detent + Math.Round((turned - Detent) / Step) * Step
+			// Rounded to twelve places so whole steps read back clean: 0.137 + 42 × 0.01 is 0.557, not 0.55699….
+			: Step > 0 ? Math.Round(Detent + Math.Round((turned - Detent) / Step) * Step, 12)
 			: turned;
 		value = Math.Clamp(value, Minimum, Maximum);
 		if (value == Value) return;

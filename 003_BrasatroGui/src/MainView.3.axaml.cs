@@ -47,6 +47,8 @@ public partial class MainView : UserControl
         LoadingText.IsVisible = false;
         ErrorText.Text = $"could not open {name}: {message}";
         ErrorText.IsVisible = true;
+        // An open that failed leaves nothing open; a step that failed leaves its roll.
+        if (_session is null) FileNameText.Text = "no file open";
         _state.EndLoad(load, shown: false);
         PaintDock();
     }

@@ -75,7 +75,7 @@ public class SessionTests
         var frames = SyntheticNegatives.WriteRoll(roll, 3, calibration: false);
         // No prefetch (one buffer), and nothing cached: every load is a decode.
         using var session = await OpenAsync(roll, cache, residentBufferLimit: 1);
-        Directory.Delete(cache, recursive: true);
+        if (Directory.Exists(cache)) Directory.Delete(cache, recursive: true);
         File.WriteAllText(frames[1], "gone bad since the open");
 
         await session.LoadCurrentAsync();
