@@ -17,7 +17,7 @@ public class DockStateTests
     }
 
     [Fact]
-    public void ANewLoadMakesEverythingBeforeItStale()
+    public void A_new_load_makes_everything_before_it_stale()
     {
         var state = Shown();
         Assert.True(state.CanSave);
@@ -36,7 +36,7 @@ public class DockStateTests
     }
 
     [Fact]
-    public void ATurnHoldsTurningAndAWholeRollTurnHoldsBrowsing()
+    public void A_turn_holds_turning_and_a_whole_roll_turn_holds_browsing()
     {
         var state = Shown();
         var turn = state.BeginTurn();
@@ -55,7 +55,7 @@ public class DockStateTests
     }
 
     [Fact]
-    public void AnExportHoldsTheDockUntilItsOwnEnd()
+    public void An_export_holds_the_dock_until_its_own_end()
     {
         var state = Shown();
         Assert.False(state.CanExport);

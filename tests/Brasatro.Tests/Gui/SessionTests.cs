@@ -13,7 +13,7 @@ public class SessionTests
             residentBufferLimit: residentBufferLimit);
 
     [Fact]
-    public async Task ARollOpensStepsJumpsTurnsAndKeepsVerdicts()
+    public async Task A_roll_opens_steps_jumps_turns_and_keeps_verdicts()
     {
         using var scratch = new ScratchFolder();
         var roll = Path.Combine(scratch.Path, "roll");
@@ -67,7 +67,7 @@ public class SessionTests
     }
 
     [Fact]
-    public async Task AFrameThatWillNotOpenIsPassedOverByAStepButNotByAJump()
+    public async Task A_frame_that_will_not_open_is_passed_over_by_a_step_but_not_by_a_jump()
     {
         using var scratch = new ScratchFolder();
         var roll = Path.Combine(scratch.Path, "roll");
@@ -90,7 +90,7 @@ public class SessionTests
     }
 
     [Fact]
-    public async Task ARollOfNothingLoadableDoesNotOpen()
+    public async Task A_roll_of_nothing_loadable_does_not_open()
     {
         using var scratch = new ScratchFolder();
         File.WriteAllText(Path.Combine(scratch.Path, "a.tif"), "not a picture");
@@ -102,7 +102,7 @@ public class SessionTests
     }
 
     [Fact]
-    public async Task ALoneFileIsARollOfOne()
+    public async Task A_lone_file_is_a_roll_of_one()
     {
         using var scratch = new ScratchFolder();
         var path = SyntheticNegatives.WriteRoll(scratch.Path, 1, calibration: false)[0];

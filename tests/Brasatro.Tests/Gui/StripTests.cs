@@ -18,7 +18,7 @@ public class StripTests
     }
 
     [Fact]
-    public void CellsRenderOutwardFromTheCurrentOneAtATime()
+    public void Cells_render_outward_from_the_current_one_at_a_time()
     {
         using var cells = new ContactCells<Cell>(8) { Current = 5 };
         Assert.Null(cells.Issue()); // no height, no layout to render at
@@ -38,7 +38,7 @@ public class StripTests
     }
 
     [Fact]
-    public void StaleAndFailedRendersAreDropped()
+    public void Stale_and_failed_renders_are_dropped()
     {
         using var cells = new ContactCells<Cell>(2);
         cells.SetHeight(50);
@@ -69,7 +69,7 @@ public class StripTests
     }
 
     [Fact]
-    public void StripArithmetic()
+    public void Strip_arithmetic()
     {
         Assert.Equal(150, ContactStrip.MaxCellHeight([(600, 400), (300, 450)], 2));
         Assert.Equal(512, ContactStrip.MaxCellHeight([], double.NaN));

@@ -37,7 +37,7 @@ public sealed class ViewTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task RecentRollsReopenARollAndShowWhyOneWillNotOpen()
+    public async Task Recent_rolls_reopen_a_roll_and_show_why_one_will_not_open()
     {
         var good = Path.Combine(_root, "good");
         SyntheticNegatives.WriteRoll(good, 2);
@@ -63,7 +63,7 @@ public sealed class ViewTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task BrowseAndJudgeAnOpenRoll()
+    public async Task Browse_and_judge_an_open_roll()
     {
         var folder = Path.Combine(_root, "roll");
         SyntheticNegatives.WriteRoll(folder, 3);

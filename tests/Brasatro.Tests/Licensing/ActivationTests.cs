@@ -25,7 +25,7 @@ public sealed class ActivationTests : IDisposable
         new(status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
 
     [Fact]
-    public async Task Activate_AdoptsAVerifiedLicence_AndDeactivateRelinquishesIt()
+    public async Task Activate_adopts_a_verified_licence_and_deactivate_relinquishes_it()
     {
         var (activation, store) = With(() => Json(HttpStatusCode.OK, $"{{\"license\": {TestLicenses.Sign()}, \"freed\": true}}"));
 
@@ -40,7 +40,7 @@ public sealed class ActivationTests : IDisposable
     }
 
     [Fact]
-    public async Task Activate_ALicenceNoTrustedKeySigned_IsRefusedAndNotStored()
+    public async Task Activate_a_licence_no_trusted_key_signed_is_refused_and_not_stored()
     {
         using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var (activation, store) = With(() => Json(HttpStatusCode.OK, $"{{\"license\": {TestLicenses.Sign(key: other)}}}"));
@@ -51,7 +51,7 @@ public sealed class ActivationTests : IDisposable
     }
 
     [Fact]
-    public async Task Activate_SeatsFull_ReadsTheSeatList()
+    public async Task Activate_seats_full_reads_the_seat_list()
     {
         var (activation, _) = With(() => Json(HttpStatusCode.Conflict, """
             {"reason": "no_seat_free", "error": "Every seat is taken.", "license_id": "L7", "seat_limit": 2,
@@ -67,7 +67,7 @@ public sealed class ActivationTests : IDisposable
     }
 
     [Fact]
-    public async Task Activate_RefusedAndUnreachable_AreToldApart()
+    public async Task Activate_refused_and_unreachable_are_told_apart()
     {
         var (refusing, _) = With(() => Json(HttpStatusCode.Forbidden, """{"reason": "unknown_key", "error": "No such key."}"""));
         Assert.Equal(new ActivationOutcome.Refused("unknown_key", "No such key."), await refusing.ActivateAsync("KEY-1"));
@@ -81,7 +81,7 @@ public sealed class ActivationTests : IDisposable
     }
 
     [Fact]
-    public async Task ABlankKeyOrAnUnroutedService_IsRefusedWithoutAsking()
+    public async Task A_blank_key_or_an_unrouted_service_is_refused_without_asking()
     {
         var (routed, _) = With(() => throw new InvalidOperationException("asked"));
         var (unrouted, _) = With(() => throw new InvalidOperationException("asked"), serviceUrl: "");

@@ -20,7 +20,7 @@ public class LicenseVerifierTests
     [InlineData("expiry passed", LicenseStatus.Expired)]
     [InlineData("clock before the mark", LicenseStatus.ClockRolledBack)]
     [InlineData("sunset passed", LicenseStatus.SunsetPassed)]
-    public void Verify_GivesEachCaseItsStatus_AndOnlyLicensedAPermit(string @case, LicenseStatus expected)
+    public void Verify_gives_each_case_its_status_and_only_licensed_a_permit(string @case, LicenseStatus expected)
     {
         using var other = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var request = TestLicenses.Request();
@@ -56,7 +56,7 @@ public class LicenseVerifierTests
     }
 
     [Fact]
-    public void Verify_ALicenceWithoutExpiry_HasNoDayCount_AndASunsetBeforeItsDateLicenses()
+    public void Verify_a_licence_without_expiry_has_no_day_count_and_a_sunset_before_its_date_licenses()
     {
         var state = LicenseVerifier.Verify(TestLicenses.Sign(), TestLicenses.Request(sunset: Now.AddDays(1)));
 

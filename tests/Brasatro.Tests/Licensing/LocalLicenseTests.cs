@@ -9,7 +9,7 @@ public sealed class LocalLicenseTests : IDisposable
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
     [Fact]
-    public void AdoptCurrentRelinquish_KeepTheFileAndTheMarkInStep()
+    public void Adopt_current_relinquish_keep_the_file_and_the_mark_in_step()
     {
         var store = new LicenseStore(_folder);
         var now = TestLicenses.Now;
@@ -37,7 +37,7 @@ public sealed class LocalLicenseTests : IDisposable
     [Theory]
     [InlineData("not a licence")]
     [InlineData("{\"key_id\": \"1\", \"payload\": \"e30=\", \"signature\": \"AAAA\"}")]
-    public void Adopt_ABadPaste_WritesNothingAndLeavesTheMark(string paste)
+    public void Adopt_a_bad_paste_writes_nothing_and_leaves_the_mark(string paste)
     {
         var store = new LicenseStore(_folder);
         store.AdvanceHighWaterMark(TestLicenses.Now);
