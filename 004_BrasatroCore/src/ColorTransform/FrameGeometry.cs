@@ -49,14 +49,14 @@ public readonly record struct FrameGeometry
         return (crop.X + (_mirrored ? w - 1 - u : u), crop.Y + v);
     }
 
-    /// <summary>Whether most of a roll's frames are turned upside down (two or three quarter turns).</summary>
+    /// <summary>Whether most of a roll's frames are turned upside down (exactly two quarter turns).</summary>
     public static bool RollHalfTurned(IEnumerable<FrameGeometry> geometries)
     {
         int turned = 0, count = 0;
         foreach (var geometry in geometries)
         {
             count++;
-            if (geometry._turns >= 2) turned++;
+            if (geometry._turns == 2) turned++;
         }
         return turned * 2 > count;
     }
@@ -66,5 +66,5 @@ public readonly record struct FrameGeometry
     /// portrait), with the roll's shared half-turn in place of its own, so the cells all read the same
     /// way up.
     /// </summary>
-    public FrameGeometry OnSheet(bool halfTurned) => new((_turns & 1) | (halfTurned ? 2 : 0), _mirrored);
+    public FrameGeometry OnSheet(bool halfTurned) => new((_turns == 2 ? 0 : _turns) + (halfTurned ? 2 : 0), _mirrored);
 }

@@ -50,7 +50,7 @@ public sealed class LicenseState
         _expires is { } expires ? Math.Max(0, (int)Math.Floor((expires - now).TotalDays)) : null;
 
     /// <summary>A store-distributed build: licensed by the store client, with no file, expiry or sunset.</summary>
-    public static LicenseState LicensedByStore() =>
+    internal static LicenseState LicensedByStore() =>
         new(LicenseStatus.Licensed, "Licensed through the store.", guardsTheClock: false);
 
     /// <summary>A signed licence that passed every check at a credible clock.</summary>

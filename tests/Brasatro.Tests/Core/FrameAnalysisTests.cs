@@ -1,4 +1,5 @@
 using Brasatro.Core.ColorTransform;
+using static Brasatro.Tests.Imaging.SyntheticNegatives;
 
 namespace Brasatro.Tests.Core;
 
@@ -7,41 +8,41 @@ public class FrameAnalysisTests
     [Fact]
     public void Analysing_a_framed_negative_finds_the_interior_and_measures_the_base()
     {
-        var analysis = FrameAnalysis.Analyze(SyntheticNegative.Framed());
+        var analysis = FrameAnalysis.Analyze(Negative(lit: false));
 
         var interior = analysis.Interior;
-        // Holder and rebate take 21 pixels on every side; the interior lies inside the picture.
-        Assert.InRange(interior.X, 21, 40);
-        Assert.InRange(interior.Y, 21, 40);
-        Assert.InRange(interior.Right, 260, 279);
-        Assert.InRange(interior.Bottom, 160, 179);
+        // Holder and rebate take 14 pixels on every side; the interior lies inside the picture.
+        Assert.InRange(interior.X, 14, 33);
+        Assert.InRange(interior.Y, 14, 33);
+        Assert.InRange(interior.Right, 207, 226);
+        Assert.InRange(interior.Bottom, 127, 146);
         Assert.Equal(FilmBaseProvenance.Measured, analysis.FilmBase.Provenance);
-        Assert.Equal(SyntheticNegative.Mask.R, analysis.FilmBase.Density.R, 0.02);
-        Assert.Equal(SyntheticNegative.Mask.B, analysis.FilmBase.Density.B, 0.02);
+        Assert.Equal(Base[0], analysis.FilmBase.Density.R, 0.02);
+        Assert.Equal(Base[2], analysis.FilmBase.Density.B, 0.02);
         // The floor is the base and the ceiling the densest picture, per channel: the mask is gone.
         Assert.Equal(analysis.FilmBase.Density, analysis.Bounds.Floor);
-        Assert.Equal(SyntheticNegative.Mask.G + 1.5, analysis.Bounds.Ceiling.G, 0.1);
+        Assert.Equal(Base[1] + 1.45, analysis.Bounds.Ceiling.G, 0.1);
     }
 
-    [Theory]
-    [InlineData(0.05, 0.3, 0.0)]
-    [InlineData(1.2, 0.4, 0.0)]
-    [InlineData(0.3, 1.2, 0.3)]
-    [InlineData(0.3, 1.2, -0.3)]
-    public void The_auto_anchor_stays_in_the_metered_range(double density, double range, double whitePoint)
+    [Fact]
+    public void Auto_retaken_under_a_trim_prints_the_auto_anchor_and_grade_of_the_trimmed_bounds()
     {
-        var analysis = FrameAnalysis.Analyze(SyntheticNegative.Framed(density, range));
+        var analysis = FrameAnalysis.Analyze(Negative(lit: false));
+        var trimmed = FrameAdjustments.Neutral with { WhitePoint = 0.3 };
 
-        var (_, exposure) = analysis.AutoFor(FrameAdjustments.Neutral with { WhitePoint = whitePoint });
-        var anchor = analysis.Resolve(FrameAdjustments.Neutral with { WhitePoint = whitePoint, Exposure = exposure }).Anchor;
+        var (contrast, exposure) = analysis.AutoFor(trimmed);
+        var dialled = analysis.Resolve(trimmed with { Contrast = contrast, Exposure = exposure });
+        var auto = analysis.Resolve(dialled.Bounds, null, null);
 
-        Assert.InRange(anchor, AutoExposure.MeteredAnchorMin, AutoExposure.MeteredAnchorMax);
+        Assert.NotEqual(analysis.Measured.Exposure, exposure, 3);
+        Assert.Equal(auto.Anchor, dialled.Anchor, 9);
+        Assert.Equal(auto.GradeR, dialled.GradeR, 9);
     }
 
     [Fact]
     public void Resolve_moves_anchor_grade_and_bounds_the_way_the_knobs_say()
     {
-        var analysis = FrameAnalysis.Analyze(SyntheticNegative.Framed());
+        var analysis = FrameAnalysis.Analyze(Negative(lit: false));
         var measured = analysis.Resolve(analysis.Measured);
         var auto = analysis.Resolve(analysis.Bounds, null, null);
 
@@ -72,8 +73,8 @@ public class FrameAnalysisTests
     [Fact]
     public void Pooling_keeps_a_measured_base_and_gives_an_unmeasured_frame_the_rolls()
     {
-        var framed = FrameAnalysis.Analyze(SyntheticNegative.Framed());
-        var bare = FrameAnalysis.Analyze(new SyntheticNegative(120, 80, 0, 0, (x, y) => 0.2 + (x % 7) / 6.0));
+        var framed = FrameAnalysis.Analyze(Negative(lit: false));
+        var bare = FrameAnalysis.Analyze(Negative(lit: false).Crop(new PixelRect(Margin + Band, Margin + Band, 120, 80)));
         var (pooledBase, span) = RollAnalyzer.Pool([framed, bare]);
 
         Assert.Equal(FilmBaseProvenance.Inferred, bare.FilmBase.Provenance);

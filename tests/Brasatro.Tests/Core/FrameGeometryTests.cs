@@ -50,11 +50,15 @@ public class FrameGeometryTests
     {
         var upsideDown = FrameGeometry.Native.RotatedClockwise().RotatedClockwise();
         var portrait = FrameGeometry.Native.RotatedClockwise();
+        var counterClockwise = FrameGeometry.Native.RotatedCounterClockwise();
 
         Assert.True(FrameGeometry.RollHalfTurned([upsideDown, upsideDown, FrameGeometry.Native]));
         Assert.False(FrameGeometry.RollHalfTurned([upsideDown, FrameGeometry.Native]));
+        Assert.False(FrameGeometry.RollHalfTurned([counterClockwise, counterClockwise, FrameGeometry.Native]));
         Assert.Equal(upsideDown, FrameGeometry.Native.OnSheet(true));
         Assert.Equal(FrameGeometry.Native, upsideDown.OnSheet(false));
         Assert.Equal(portrait.RotatedClockwise().RotatedClockwise(), portrait.OnSheet(true));
+        Assert.Equal(counterClockwise, counterClockwise.OnSheet(false));
+        Assert.Equal(portrait, counterClockwise.OnSheet(true));
     }
 }

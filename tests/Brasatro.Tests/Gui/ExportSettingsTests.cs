@@ -1,5 +1,6 @@
 using Brasatro.Gui;
 using Brasatro.Imaging.Saving;
+using Brasatro.Tests.Imaging;
 
 namespace Brasatro.Tests.Gui;
 
@@ -8,8 +9,8 @@ public sealed class ExportSettingsTests
     [Fact]
     public void Settings_are_remembered_and_a_hand_edited_file_is_kept_in_range()
     {
-        var folder = Directory.CreateTempSubdirectory("brasatro-settings").FullName;
-        var path = Path.Combine(folder, "Brasatro", "export-settings.json");
+        using var scratch = new ScratchFolder();
+        var path = Path.Combine(scratch.Path, "Brasatro", "export-settings.json");
         var chosen = ExportSettings.Default with
         {
             Format = ExportFormat.Jpeg,

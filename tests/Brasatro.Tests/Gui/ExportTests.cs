@@ -44,7 +44,7 @@ public sealed class ExportTests
         using var roll = await OpenRollAsync(scratch.Path, 3);
         using var cancel = new CancellationTokenSource();
         // The user's second press lands while the second frame is announced.
-        var progress = new Reports(report => { if (report.Completed == 1) cancel.Cancel(); });
+        var progress = new SyncProgress<ExportProgress>(report => { if (report.Completed == 1) cancel.Cancel(); });
 
         var result = await ExportRun.RunAsync(roll, [0, 1, 2], new CpuGradeRenderer(),
             ExportSettings.FormatFor(ExportFormat.Jpeg, TestLicenses.Permit()), EncodeOptions.Default,
@@ -78,11 +78,5 @@ public sealed class ExportTests
         var folder = Path.Combine(scratch, "roll");
         SyntheticNegatives.WriteRoll(folder, frames);
         return await RollSession.OpenAsync(RollLocation.OfPath(folder), cache: new DensityCache(Path.Combine(scratch, "cache")));
-    }
-
-    /// <summary>Progress reported as it happens, on the export's own thread.</summary>
-    private sealed class Reports(Action<ExportProgress> report) : IProgress<ExportProgress>
-    {
-        public void Report(ExportProgress value) => report(value);
     }
 }

@@ -1,6 +1,7 @@
 using Brasatro.Core.ColorTransform;
 using Brasatro.Core.Licensing;
 using Brasatro.Gui;
+using Brasatro.Tests.Imaging;
 
 namespace Brasatro.Tests.Gui;
 
@@ -26,7 +27,8 @@ public sealed class GpuWorkerTests
     public async Task The_hand_shake_decides_the_start(string? version, string gpu, GpuWorkerStartup expected)
     {
         if (OperatingSystem.IsWindows()) return;
-        var worker = Path.Combine(Directory.CreateTempSubdirectory("brasatro-worker").FullName, "worker.sh");
+        using var scratch = new ScratchFolder();
+        var worker = Path.Combine(scratch.Path, "worker.sh");
         File.WriteAllText(worker, $$"""
             #!/bin/sh
             read line

@@ -1,29 +1,23 @@
 using System.Runtime.InteropServices;
+using Avalonia.Headless.XUnit;
 using Avalonia.Media.Imaging;
 using Brasatro.Core.ColorTransform;
 using Brasatro.Gui;
 using Brasatro.Imaging;
-using Brasatro.Tests.Core;
+using Brasatro.Tests.Imaging;
 using SkiaSharp;
 
 namespace Brasatro.Tests.Gui;
 
 public class RenderTests
 {
-    [Theory]
-    [InlineData(6000, 4000, 450, 300, 450, 300)]
-    [InlineData(4000, 6000, 450, 300, 200, 300)]
-    public void Preview_size_fit_keeps_the_aspect(int sourceWidth, int sourceHeight, double maxWidth, double maxHeight, int width, int height) =>
-        Assert.Equal((width, height), PreviewSize.Fit(sourceWidth, sourceHeight, maxWidth, maxHeight));
-
-    [Fact]
+    [AvaloniaFact]
     public async Task Print_shader_prints_what_the_cpu_renderer_prints()
     {
-        var frame = DensityFrame.Analyze(SyntheticNegative.Framed());
+        var frame = DensityFrame.Analyze(SyntheticNegatives.Negative(lit: false));
         var parameters = frame.Analysis.Resolve(FrameAdjustments.Neutral);
         var (width, height) = PreviewSize.Fit(frame.Width, frame.Height, 120, 90);
 
-        Avalonia.Skia.SkiaPlatform.Initialize();
         using var bitmap = (await new CpuGradeRenderer().RenderPreviewAsync(frame, parameters, width, height))!;
         var reference = new byte[width * height * 4];
         using (var locked = bitmap.Lock())

@@ -22,7 +22,7 @@ public class SessionTests
         var progress = new List<RollProgress>();
 
         using var session = await RollSession.OpenAsync(RollLocation.OfPath(roll), null,
-            new SyncProgress(progress.Add), cache: new DensityCache(Path.Combine(scratch.Path, "cache")));
+            new SyncProgress<RollProgress>(progress.Add), cache: new DensityCache(Path.Combine(scratch.Path, "cache")));
 
         Assert.Equal(["frame_01.tif", "frame_02.tif", "frame_03.tif"], session.Frames.Select(frame => frame.FileName));
         Assert.Equal(4, progress.Last().Total);
@@ -125,11 +125,5 @@ public class SessionTests
         File.WriteAllText(Path.Combine(scratch.Path, "bad.tif"), "not a picture");
         await Assert.ThrowsAnyAsync<Exception>(() => LoneFileSession.OpenAsync(
             RollLocation.OfPath(Path.Combine(scratch.Path, "bad.tif")), null, CancellationToken.None));
-    }
-
-    // Progress<T> posts to the pool; this reports in line, so the list is complete when the open returns.
-    sealed class SyncProgress(Action<RollProgress> report) : IProgress<RollProgress>
-    {
-        public void Report(RollProgress value) => report(value);
     }
 }

@@ -1,4 +1,5 @@
 using Brasatro.Gui;
+using Brasatro.Tests.Imaging;
 
 namespace Brasatro.Tests.Gui;
 
@@ -12,7 +13,8 @@ public sealed class UpdateTests
         unfed.ApplyAtExit();
 
         // A feed that exists, but this copy was not installed by Velopack.
-        var uninstalled = new AppUpdater(Directory.CreateTempSubdirectory("brasatro-feed").FullName);
+        using var scratch = new ScratchFolder();
+        var uninstalled = new AppUpdater(scratch.Path);
         Assert.Null(await uninstalled.StageUpdateAsync());
         uninstalled.ApplyAtExit();
     }

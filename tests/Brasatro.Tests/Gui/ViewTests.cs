@@ -13,10 +13,14 @@ using Brasatro.Tests.Imaging;
 
 namespace Brasatro.Tests.Gui;
 
-/// <summary>The program's own App (its dock theme and brushes) on Avalonia's headless platform.</summary>
+/// <summary>
+/// The program's own App (its dock theme and brushes) on Avalonia's headless platform, drawing with Skia
+/// as the program does, so the render tests share its one platform.
+/// </summary>
 public static class ViewTestApp
 {
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 }
 
 /// <summary>
@@ -25,23 +29,23 @@ public static class ViewTestApp
 /// </summary>
 public sealed class ViewTests : IDisposable
 {
-    readonly string _root = Directory.CreateTempSubdirectory("brasatro-view").FullName;
+    readonly ScratchFolder _scratch = new();
     readonly string? _config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
-    public ViewTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_root, "config"));
+    public ViewTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_scratch.Path, "config"));
 
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _config);
-        Directory.Delete(_root, true);
+        _scratch.Dispose();
     }
 
     [AvaloniaFact]
     public async Task Recent_rolls_reopen_a_roll_and_show_why_one_will_not_open()
     {
-        var good = Path.Combine(_root, "good");
+        var good = Path.Combine(_scratch.Path, "good");
         SyntheticNegatives.WriteRoll(good, 2);
-        var bad = Directory.CreateDirectory(Path.Combine(_root, "bad")).FullName;
+        var bad = Directory.CreateDirectory(Path.Combine(_scratch.Path, "bad")).FullName;
         File.WriteAllText(Path.Combine(bad, "frame_01.tif"), "not a tiff");
         RecentRolls.Empty.Remembered(new("good", good, "")).Remembered(new("bad", bad, "")).Save(RecentRolls.DefaultPath);
 
@@ -65,7 +69,7 @@ public sealed class ViewTests : IDisposable
     [AvaloniaFact]
     public async Task Browse_and_judge_an_open_roll()
     {
-        var folder = Path.Combine(_root, "roll");
+        var folder = Path.Combine(_scratch.Path, "roll");
         SyntheticNegatives.WriteRoll(folder, 3);
         RecentRolls.Empty.Remembered(new("roll", folder, "")).Save(RecentRolls.DefaultPath);
         var (window, view) = Show();

@@ -21,8 +21,11 @@ public static class SyntheticNegatives
     /// <summary>The lamp's light at column x: 0.85 at the left edge to 1 at the right.</summary>
     public static double Lamp(int x) => 0.85 + 0.15 * x / (Width - 1);
 
-    /// <summary>Frame <paramref name="frame"/>'s negative as scanned: 16-bit sRGB-encoded RGB.</summary>
-    public static PixelBuffer Negative(int frame = 0)
+    /// <summary>
+    /// Frame <paramref name="frame"/>'s negative as scanned: 16-bit sRGB-encoded RGB; not
+    /// <paramref name="lit"/>, under an even lamp, as a flat-field correction leaves it.
+    /// </summary>
+    public static PixelBuffer Negative(int frame = 0, bool lit = true)
     {
         var pixels = new ushort[Width * Height * 3];
         for (int y = 0; y < Height; y++)
@@ -37,7 +40,7 @@ public static class SyntheticNegatives
                     : 0.4 + 0.8 * x / Width + 0.3 * ((x / 10 + y / 10) % 2) + 0.05 * frame;
                 for (int c = 0; c < 3; c++)
                 {
-                    pixels[(y * Width + x) * 3 + c] = Srgb16(Math.Pow(10, -(Base[c] + over)) * Lamp(x));
+                    pixels[(y * Width + x) * 3 + c] = Srgb16(Math.Pow(10, -(Base[c] + over)) * (lit ? Lamp(x) : 1));
                 }
             }
         }
@@ -186,4 +189,13 @@ public sealed class ScratchFolder : IDisposable
     public string Path { get; } = Directory.CreateTempSubdirectory("brasatro-test-").FullName;
 
     public void Dispose() => Directory.Delete(Path, recursive: true);
+}
+
+/// <summary>
+/// Progress reported in line, on the reporting thread (Progress&lt;T&gt; posts to the pool), so what
+/// was reported is all there when the call returns.
+/// </summary>
+public sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
+{
+    public void Report(T value) => report(value);
 }

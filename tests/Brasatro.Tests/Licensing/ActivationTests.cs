@@ -3,20 +3,21 @@ using System.Text;
 using System.Security.Cryptography;
 using Brasatro.Core.Licensing;
 using Brasatro.Licensing;
+using Brasatro.Tests.Imaging;
 
 namespace Brasatro.Tests.Licensing;
 
 public sealed class ActivationTests : IDisposable
 {
-    private readonly string _folder = Directory.CreateTempSubdirectory("brasatro-activation-").FullName;
+    private readonly ScratchFolder _folder = new();
     private int _asked;
 
-    public void Dispose() => Directory.Delete(_folder, recursive: true);
+    public void Dispose() => _folder.Dispose();
 
     /// <summary>An activation over a store in the temp folder, whose service answers with <paramref name="reply"/>.</summary>
     private (Activation Activation, LicenseStore Store) With(Func<HttpResponseMessage> reply, string serviceUrl = "http://127.0.0.1:5080/")
     {
-        var store = new LicenseStore(_folder);
+        var store = new LicenseStore(_folder.Path);
         var http = new HttpClient(new Answering(() => { _asked++; return reply(); }));
         return (new Activation(http, serviceUrl, () => "this-machine", TestLicenses.Local(store, () => TestLicenses.Now)), store);
     }

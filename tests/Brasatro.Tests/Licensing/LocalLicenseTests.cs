@@ -1,17 +1,18 @@
 using Brasatro.Core.Licensing;
+using Brasatro.Tests.Imaging;
 
 namespace Brasatro.Tests.Licensing;
 
 public sealed class LocalLicenseTests : IDisposable
 {
-    private readonly string _folder = Directory.CreateTempSubdirectory("brasatro-licence-").FullName;
+    private readonly ScratchFolder _folder = new();
 
-    public void Dispose() => Directory.Delete(_folder, recursive: true);
+    public void Dispose() => _folder.Dispose();
 
     [Fact]
     public void Adopt_current_relinquish_keep_the_file_and_the_mark_in_step()
     {
-        var store = new LicenseStore(_folder);
+        var store = new LicenseStore(_folder.Path);
         var now = TestLicenses.Now;
         var local = TestLicenses.Local(store, () => now);
         var licence = TestLicenses.Sign();
@@ -39,7 +40,7 @@ public sealed class LocalLicenseTests : IDisposable
     [InlineData("{\"key_id\": \"1\", \"payload\": \"e30=\", \"signature\": \"AAAA\"}")]
     public void Adopt_a_bad_paste_writes_nothing_and_leaves_the_mark(string paste)
     {
-        var store = new LicenseStore(_folder);
+        var store = new LicenseStore(_folder.Path);
         store.AdvanceHighWaterMark(TestLicenses.Now);
         var local = TestLicenses.Local(store, () => TestLicenses.Now.AddDays(1));
 
