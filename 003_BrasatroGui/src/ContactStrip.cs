@@ -52,9 +52,9 @@ public static class ContactStrip
 	public static double OffsetToShow(double cellLeft, double cellWidth, double offset, double viewport)
 	{
 		var cellRight = cellLeft + cellWidth;
-		// A cell off the left edge aligns its left edge, and one past the right aligns its right;
-		// the left test wins, so a cell wider than the view keeps its left edge.
-		var target = cellLeft < 0 ? offset + cellLeft : cellRight > viewport ? offset + cellRight - viewport : offset;
+		// A cell off the left edge, or wider than the view, aligns its left edge, and one past the
+		// right aligns its right.
+		var target = cellLeft < 0 || cellWidth > viewport ? offset + cellLeft : cellRight > viewport ? offset + cellRight - viewport : offset;
 		// Never scrolls before the start; the upper bound is left to the caller.
 		return Math.Max(0, target);
 	}

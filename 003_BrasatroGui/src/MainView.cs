@@ -61,32 +61,35 @@ public partial class MainView : UserControl
             if (_state.IsCurrent(load)) LoadingText.Text = $"analysing roll... {report.Completed}/{report.Total}";
         });
 
-        RollSession session;
+        RollSession? session = null;
         RollFrameLoad current;
         try
         {
             session = await RollSession.OpenAsync(location, null, progress, cancellation.Token,
                 cache: _densityCache);
 
-            // A roll that finished opening after being superseded is not installed.
-            if (!_state.IsCurrent(load)) return;
+            // A roll that finished opening after being superseded is not installed, and lets go of
+            // its files.
+            if (!_state.IsCurrent(load)) { session.Dispose(); return; }
 
             LoadingText.Text = $"loading {session.Current.FileName}...";
             current = await session.LoadCurrentAsync(cancellation.Token);
         }
         catch (OperationCanceledException)
         {
+            session?.Dispose();
             return;
         }
         catch (Exception failed)
         {
+            session?.Dispose();
             // A stale failure is swallowed; only the load still current may show an error.
             if (!_state.IsCurrent(load)) return;
             RenderError(load, name, failed.Message);
             return;
         }
 
-        if (!_state.IsCurrent(load)) return;
+        if (!_state.IsCurrent(load)) { session.Dispose(); return; }
         // The session is installed only once its first frame has loaded, so a failed open never
         // leaves a half-open roll behind.
         _session = session;
@@ -513,8 +516,8 @@ public partial class MainView : UserControl
             new(BaseBlueSlider, BaseBlueValue, Hundredths, true),
             new(BlackPointSlider, BlackPointValue, Hundredths, true),
             new(WhitePointSlider, WhitePointValue, Hundredths, true),
-            new(ExposureSlider, ExposureValue, Hundredths, false),
-            new(ContrastSlider, ContrastValue, Whole, false),
+            new(ExposureSlider, ExposureValue, Hundredths, true),
+            new(ContrastSlider, ContrastValue, Whole, true),
             new(ShadowsSlider, ShadowsValue, Whole, false),
             new(HighlightsSlider, HighlightsValue, Whole, false),
         ];

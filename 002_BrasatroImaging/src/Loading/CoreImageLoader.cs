@@ -86,9 +86,11 @@ public sealed class CoreImageLoader : IImageLoader
     {
         // Mapped runs first, so an unmapped Decode fails before the file's camera is looked up.
         CoreImageLooks looks = Mapped(decode).Looks;
-        CameraTransform transform = TransformFor(path);
         return Task.FromResult(Decode(path, looks, (width, height, strips) =>
         {
+            // The camera is looked up once Decode has opened the file, so a truncated or unreadable
+            // file is reported as such rather than declined as an unsupported camera.
+            CameraTransform transform = TransformFor(path);
             // This holds width*height*3 ushorts. A 6000x4000 frame is 72 million values, or 144
             // MB.
             ushort[] pixels = new ushort[width * height * 3];

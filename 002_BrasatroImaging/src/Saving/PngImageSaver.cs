@@ -28,6 +28,6 @@ public sealed class PngImageSaver : IImageSaver
         // Under ImageMagick's PNG reading, 60 means zlib level 6 with filter type 0.
         image.Quality = DeflateQuality;
 
-        await image.WriteAsync(path, MagickFormat.Png32);
+        await image.WriteAsync(path, MagickFormat.Png48);
     }
 }

@@ -169,7 +169,7 @@ public static class RebateAnalyzer
                 runStart ??= n;
                 dip = null;
             }
-            else if (runStart is { } at && n < lines.Length && lines[n].Luma < lines[(dip ?? n) - 1].Luma
+            else if (runStart is { } at && n < lines.Length && lines[n].Luma > lines[(dip ?? n) - 1].Luma
                      && n - (dip ?? n) < split)
                 // a brief darker dip inside the run is bridged if the base
                 // resumes within the split limit

@@ -37,4 +37,17 @@ public class SavingTests
             Assert.InRange(written[i] - positive.Pixels[i], -tolerance, tolerance);
         }
     }
+
+    [Fact]
+    public async Task A_png_keeps_sixteen_bits_and_adds_no_alpha()
+    {
+        using var scratch = new ScratchFolder();
+        var saver = (IImageSaver)Activator.CreateInstance(typeof(PngImageSaver), nonPublic: true)!;
+        var path = Path.Combine(scratch.Path, "frame_01.png");
+
+        await saver.SaveAsync(SyntheticNegatives.Negative(), path, EncodeOptions.Default);
+
+        using var image = new MagickImage(path);
+        Assert.Equal((16u, false), (image.Depth, image.HasAlpha));
+    }
 }
