@@ -1,7 +1,7 @@
 // Stand-in for Brasatro Film's activation service: the licence server that stands a licence key against
 // a seat on a machine and issues the signed licence file. That server cannot be had, so this answers the
 // same two endpoints (POST /activate and POST /deactivate, JSON in and out, as
-// 001_BrasatroLicensing/src/Activation.cs reads them) on 127.0.0.1 - and, having no keys, no seats and
+// Brasatro.Licensing/src/Activation.cs reads them) on 127.0.0.1 - and, having no keys, no seats and
 // no signing key, it refuses every request. It issues no licence.
 //
 // Start: dotnet run --project stubs/activation-service [-- <port>]   (port 5080 when none is given)
