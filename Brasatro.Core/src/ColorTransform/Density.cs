@@ -36,5 +36,5 @@ public readonly record struct Density(double R, double G, double B)
     /// <summary>
     /// Luminance for windowing ONLY — the Rec. 709 weights applied to the three densities.
     /// </summary>
-    public double Luma => (0.2126 * R) + (0.7152 * G) + (0.0722 * B);
+    public double Luma => (LumaWeights.R * R) + (LumaWeights.G * G) + (LumaWeights.B * B);
 }

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace Brasatro.Core.ColorTransform;
 
 /// <summary>
-/// Exact per-channel extremes of a buffer of film density, in linear space.
+/// Exact per-channel extremes of a buffer of film density.
 ///
 /// The result is keyed on the buffer, so callers asking about the same array
 /// share one measurement instead of each walking the full frame again.

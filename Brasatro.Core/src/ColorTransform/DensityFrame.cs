@@ -6,7 +6,7 @@ namespace Brasatro.Core.ColorTransform;
 
 /// <summary>
 /// A colour frame as film density - red, green and blue straight-line density
-/// per pixel - which is the domain <see cref="Rendering.Render"/> works in.
+/// per pixel - which is the domain the print renderers work in.
 ///
 /// A frame always carries the analysis of the frame it crops from. Against a
 /// strip the power is shared; standalone it is the frame's own; either way the

@@ -66,8 +66,7 @@ public static class FilmTransform
                 var (r, g, b) = buffer.GetPixel(x, y);
                 var lin = LinearRgb.FromSrgb16(r, g, b);
                 var dens = Density.FromLinear(lin);
-                NormalizedTone norm;
-                norm = NormalizedTone.FromDensity(dens, bounds);
+                var norm = NormalizedTone.FromDensity(dens, bounds);
                 var identity = SplitGrade.Identity;
                 var outR = PrintCurve.Apply(norm.R, slope, anchor, identity);
                 var outG = PrintCurve.Apply(norm.G, slope, anchor, identity);

@@ -65,17 +65,17 @@ public sealed class PrintLut
         if (!(toneHigh > toneLow)) { throw new ArgumentException("empty tone range"); }
 
         // An explicit size skips the width-based sizing.
-        var size_ = size ?? SizeFor(toneLow, toneHigh);
+        var sampleCount = size ?? SizeFor(toneLow, toneHigh);
         // Fewer than two samples would divide by zero in the spacing here and in Print.
-        if (size_ < 2) { throw new ArgumentOutOfRangeException(nameof(size)); }
+        if (sampleCount < 2) { throw new ArgumentOutOfRangeException(nameof(size)); }
 
         var slope = PrintCurve.GradeToSlope(parameters.GradeR);
         var anchor = Math.Clamp(parameters.Anchor, 0, 1);
-        var values = new float[size_];
-        for (var i = 0; i < size_; ++i)
+        var values = new float[sampleCount];
+        for (var i = 0; i < sampleCount; ++i)
         {
             // Sample 0 lands exactly on toneLow and the last on toneHigh.
-            var t = toneLow + (toneHigh - toneLow) * i / (size_ - 1);
+            var t = toneLow + (toneHigh - toneLow) * i / (sampleCount - 1);
             values[i] = (float)GammaConverter.LinearToSrgb(
                 PrintCurve.Apply(t, slope, anchor, parameters.SplitGrade));
         }

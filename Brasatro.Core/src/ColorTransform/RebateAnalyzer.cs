@@ -25,31 +25,31 @@ public static class RebateAnalyzer
             return new RebateDetection([], whole, null);
 
         var floor = FrameFloor(buffer);
-        var line = MeasureEdge(buffer, RebateEdge.Left, floor);
+        var left = MeasureEdge(buffer, RebateEdge.Left, floor);
         var right = MeasureEdge(buffer, RebateEdge.Right, floor);
         var top = MeasureEdge(buffer, RebateEdge.Top, floor);
         var bottom = MeasureEdge(buffer, RebateEdge.Bottom, floor);
         // Nothing opaque on any edge: there is no rebate to find.
-        if (new[] { line, right, top, bottom }.All(e => e.MaskLines == 0))
+        if (new[] { left, right, top, bottom }.All(e => e.MaskLines == 0))
             return new RebateDetection([], whole, null);
 
         var findings = new[]
         {
-            ScanEdge(line, floor), ScanEdge(right, floor),
+            ScanEdge(left, floor), ScanEdge(right, floor),
             ScanEdge(top, floor), ScanEdge(bottom, floor),
         };
 
         // Each edge's boundary may use the opposite edge's band reach, so the findings are paired
         // left with right and top with bottom.
-        var left = Boundary(findings[0], findings[1]);
+        var leftEdge = Boundary(findings[0], findings[1]);
         var rightEdge = Boundary(findings[1], findings[0]);
         var topEdge = Boundary(findings[2], findings[3]);
         var bottomEdge = Boundary(findings[3], findings[2]);
 
         var bands = findings.Where(e => e.Band is not null).Select(e => e.Band!.Value).ToArray();
         // If the boundaries cross, the whole frame is used and no 3:2 trim is applied.
-        var contentRect = left < rightEdge && topEdge < bottomEdge
-            ? new PixelRect(left, topEdge, rightEdge - left, bottomEdge - topEdge)
+        var contentRect = leftEdge < rightEdge && topEdge < bottomEdge
+            ? new PixelRect(leftEdge, topEdge, rightEdge - leftEdge, bottomEdge - topEdge)
             : whole;
         if (contentRect != whole) contentRect = SnapToThreeByTwo(contentRect);
         // The film base is taken from the most uniform band found.
@@ -67,8 +67,7 @@ public static class RebateAnalyzer
         var landscape = rect.Width >= rect.Height;
         int shorter = landscape ? rect.Height : rect.Width, longer = landscape ? rect.Width : rect.Height;
         // Compares long/short against 3/2 without division; when the longer side is at least 1.5
-        // times the shorter, the shorter side sets the crop. For example, 1000 by 600 gives 600 by
-        // 400 for the shorter side... rather 600 stays and longer becomes 900.
+        // times the shorter, the shorter side sets the crop. For example, 1000 by 600 becomes 900 by 600.
         if (longer * 2 >= shorter * 3)
         {
             // the shorter side limits; round it to even so the longer side is exact
@@ -93,8 +92,8 @@ public static class RebateAnalyzer
     private static EdgeLines MeasureEdge(IImageBuffer buffer, RebateEdge edge, double floor)
     {
         int axis = edge is RebateEdge.Left or RebateEdge.Right ? buffer.Width : buffer.Height;
-        // Lines are spaced so that no more than MaxLinesPerEdge are measured across the search
-        // depth; for a 6000-pixel axis the depth is 1500 and the stride is 2, giving 750 lines.
+        // Lines are spaced so that about MaxLinesPerEdge are measured across the search depth, the
+        // stride rounded down; for a 6000-pixel axis the depth is 1500 and the stride is 2, giving 750 lines.
         int stride = Math.Max(1, (int)(axis * SearchFraction) / MaxLinesPerEdge);
         // The line count times the stride never exceeds the search depth, so every offset stays
         // inside the frame.
@@ -154,7 +153,7 @@ public static class RebateAnalyzer
     {
         // Lines just past the margin are the opaque-to-base transition; a band must begin no later
         // than this.
-        int first = margin + Math.Max(1, (int)(axis * TransitionFraction) / stride);
+        int latestStart = margin + Math.Max(1, (int)(axis * TransitionFraction) / stride);
         int minLines = Math.Max(MinBandLines, (int)(axis * MinBandFraction) / stride);
         int maxLines = (int)(axis * MaxBandFraction) / stride;
         int split = Math.Max(1, (int)(axis * MaxSplitFraction) / stride);
@@ -169,7 +168,7 @@ public static class RebateAnalyzer
                 runStart ??= n;
                 dip = null;
             }
-            else if (runStart is { } at && n < lines.Length && lines[n].Luma > lines[(dip ?? n) - 1].Luma
+            else if (runStart is not null && n < lines.Length && lines[n].Luma > lines[(dip ?? n) - 1].Luma
                      && n - (dip ?? n) < split)
                 // a brief darker dip inside the run is bridged if the base
                 // resumes within the split limit
@@ -178,7 +177,7 @@ public static class RebateAnalyzer
             {
                 int end = (dip ?? n) - 1;
                 if (runStart is { } begin
-                    && begin <= first && end - begin + 1 >= minLines && end - begin + 1 <= maxLines
+                    && begin <= latestStart && end - begin + 1 >= minLines && end - begin + 1 <= maxLines
                     && (widest is not var (wa, wb) || end - begin > wb - wa))
                     widest = (begin, end);
                 runStart = null;
