@@ -95,18 +95,18 @@ public sealed class Activation
         var answer = await AskAsync("activate", licenseKey, cancellation);
         // This check must come before the status check, because a transport failure carries no
         // Response and no readable Body. Its refusal is retryable, so it maps to Unreachable.
-        if (answer.Refusal is { } did_not_decide) return AsActivation(did_not_decide);
+        if (answer.Refusal is { } refusal) return AsActivation(refusal);
 
         if (!answer.Response.IsSuccessStatusCode) return AsActivation(RefusalIn(answer));
 
         // The service's licence is adopted locally; one that does not verify
         // is reported as refused rather than held.
-        if (!answer.Body.TryGetProperty("license", out var said))
+        if (!answer.Body.TryGetProperty("license", out var license))
             return new ActivationOutcome.Unreachable(Interrupted);
 
         // Adopt receives the licence element's raw JSON text. The verdict comes from the local
         // check, not from the HTTP status.
-        var state = _local.Adopt(said.GetRawText());
+        var state = _local.Adopt(license.GetRawText());
         return state.Status != LicenseStatus.Licensed
             ? new ActivationOutcome.Refused("license_not_accepted", state.Description)
             : new ActivationOutcome.Activated(state);
@@ -121,7 +121,7 @@ public sealed class Activation
         if (Unaskable(licenseKey) is { } nothingToSay) return AsDeactivation(nothingToSay);
 
         var answer = await AskAsync("deactivate", licenseKey, cancellation);
-        if (answer.Refusal is { } did_not_decide) return AsDeactivation(did_not_decide);
+        if (answer.Refusal is { } refusal) return AsDeactivation(refusal);
 
         if (!answer.Response.IsSuccessStatusCode) return AsDeactivation(RefusalIn(answer));
 
@@ -245,7 +245,7 @@ public sealed class Activation
                                                                && element.ValueKind == JsonValueKind.Number && element.TryGetInt32(out int value)
                                          ? value : default(int?);
 
-    private static string Text(JsonElement seat, string name) => seat.TryGetProperty(name, out var element)
+    private static string Text(JsonElement json, string name) => json.TryGetProperty(name, out var element)
                                                               && element.ValueKind == JsonValueKind.String ? element.GetString() ?? string.Empty : string.Empty;
 
     /// <summary>
