@@ -9,14 +9,14 @@ namespace Brasatro.Gui;
 public static class ContactSheetRun
 {
 	/// <summary>
-	/// Renders the session's frames into one sheet and puts it in its folder.
+	/// Renders the session's frames into as many sheets as they fill and puts them in its folder.
 	/// </summary>
 	public static async Task<ContactSheetResult> RunAsync(RollSession session, Destination destination, CancellationToken cancellationToken = default)
 	{
 		// The folder check needs no access, so it is made before the destination is opened.
 		if (destination.IsRefusedFor(session.Folder))
 		{
-			return Refuse("that folder is the roll itself — files written there would be read back as frames the next time it is opened");
+			return Refuse(ExportDestination.RollFolderRefusal);
 		}
 		using var access = destination.BeginAccess();
 		// Asked only after access has begun, since the refusal may depend on what that access can
@@ -64,11 +64,11 @@ public static class ContactSheetRun
 					// slot is also a skip.
 					continue;
 				}
-				var frame = next++;
+				var index = next++;
 				// Every cell is turned by the roll's shared half-turn, so frames stay consistent
 				// with one another on the sheet.
-				var source = (await NativeTurnAsync(session, frame, cancellationToken))(frames[frame].Geometry.OnSheet(halfTurned));
-				cells.Add(new ContactSheetCell.Picture(Print(printer, source, frames[frame].Analysis.Resolve(frames[frame].Adjustments))));
+				var source = (await NativeTurnAsync(session, index, cancellationToken))(frames[index].Geometry.OnSheet(halfTurned));
+				cells.Add(new ContactSheetCell.Picture(Print(printer, source, frames[index].Analysis.Resolve(frames[index].Adjustments))));
 			}
 			return cells;
 		}, cancellationToken);
@@ -84,9 +84,8 @@ public static class ContactSheetRun
 		{
 			return contact.Oriented;
 		}
-		// Full rather than active area: the invert oracle samples the same area as
-		// the contact analysis it mirrors, so the boxless scan the edit screen shows
-		// (which the manual export wants) can differ from these cells.
+		// Otherwise the frame is loaded at full size, without filling the cache, and turned back to
+		// its native orientation.
 		var native = (await session.LoadFullAsync(index, false, cancellationToken)).Native();
 		return native.Oriented;
 	}
@@ -99,7 +98,7 @@ public static class ContactSheetRun
 	{
 		// Example: a 6000x4000 source fits 450x300, and a portrait 4000x6000 fits 200x300,
 		// assuming Fit keeps the aspect ratio.
-		var (width, height) = PreviewSize.Fit(source.Width, source.Height, 450, 300);
+		var (width, height) = PreviewSize.Fit(source.Width, source.Height, ContactSheet.CellWidth, ContactSheet.CellHeight);
 		var rgba = printer.Render(source, parameters, width, height).Rgba;
 		// RGB only: the printer's fourth byte of each RGBA pixel is dropped.
 		var pixels = new ushort[width * height * 3];

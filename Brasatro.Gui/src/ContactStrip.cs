@@ -1,3 +1,4 @@
+using Brasatro.Core.ColorTransform;
 using Brasatro.Imaging;
 
 namespace Brasatro.Gui;
@@ -33,7 +34,7 @@ public static class ContactStrip
 		// and positive.
 		var scale = renderScaling > 0 && double.IsFinite(renderScaling) ? renderScaling : 1;
 		// Example: contacts 600x400 and 300x450 give 300 px, which is 150 points at 2x.
-		return contacts.Select(contact => Math.Min(contact.Width, contact.Height)).DefaultIfEmpty(512).Min() / scale;
+		return contacts.Select(contact => Math.Min(contact.Width, contact.Height)).DefaultIfEmpty(ContactFrame.LongEdgeCap).Min() / scale;
 	}
 
 	/// <summary>

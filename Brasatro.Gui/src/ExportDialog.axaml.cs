@@ -158,18 +158,18 @@ public partial class ExportDialog : DialogView<ExportSettings>
             return;
         }
         var folder = DestinationPicker.Folder;
-        var overwrites = _request.CountCollisions;
+        var countCollisions = _request.CountCollisions;
         // Without a collision counter or a chosen folder, no overwrite count can be given.
-        if (overwrites is null || folder.Length == 0)
+        if (countCollisions is null || folder.Length == 0)
         {
             SummaryText.Text = $"{count} to write.";
             return;
         }
         // The count depends on the format, so it is redone after every WriteControls as well as on
         // destination changes.
-        var invalid = overwrites(_settings.Format, folder);
-        SummaryText.Text = invalid == 0
+        var overwrites = countCollisions(_settings.Format, folder);
+        SummaryText.Text = overwrites == 0
             ? $"{count} to write; nothing at the destination will be replaced."
-            : $"{count} to write; {invalid} existing {(invalid == 1 ? "file" : "files")} at the destination will be overwritten.";
+            : $"{count} to write; {overwrites} existing {(overwrites == 1 ? "file" : "files")} at the destination will be overwritten.";
     }
 }

@@ -27,11 +27,10 @@ public sealed class GpuGradeRenderer : IGradeRenderer
         // call.
         if (width <= 0 || height <= 0 || !_client.IsGpuAvailable) return null;
 
-        var worker = _client;
         // The transport hands back the same file for the same frame, so repeated previews do not
         // rewrite it.
         var path = await _transport.PathForAsync(frame);
-        var pixels = await worker.GradeAndRenderAsync(path, parameters.Bounds, PrintLut.For(parameters, frame.DensityBuffer), width, height);
+        var pixels = await _client.GradeAndRenderAsync(path, parameters.Bounds, PrintLut.For(parameters, frame.DensityBuffer), width, height);
         // When the worker gives no pixels, null is returned and the CPU fallback renders instead.
         return pixels is null ? null : PreviewBitmap.From(pixels);
     }
@@ -41,8 +40,7 @@ public sealed class GpuGradeRenderer : IGradeRenderer
         // A save needs 16-bit output, so a GPU without it leaves the save to the CPU.
         if (!_client.IsGpuAvailable || !_client.Supports16BitSave) return null;
 
-        var worker = _client;
         var path = await _transport.PathForAsync(frame);
-        return await worker.RenderForSaveAsync(path, parameters.Bounds, PrintLut.ForSave(parameters, frame.DensityBuffer));
+        return await _client.RenderForSaveAsync(path, parameters.Bounds, PrintLut.ForSave(parameters, frame.DensityBuffer));
     }
 }

@@ -101,7 +101,7 @@ public sealed class GpuWorkerClient : IAsyncDisposable
         var output = Path.Combine(Path.GetTempPath(), $"brasatro_preview_{Guid.NewGuid():N}.rgba");
         try
         {
-            var request = Render("preview", path, bounds, lut, output);
+            var request = RenderRequest("preview", path, bounds, lut, output);
             request["width"] = width;
             request["height"] = height;
             await AskAsync(request);
@@ -123,7 +123,7 @@ public sealed class GpuWorkerClient : IAsyncDisposable
         var output = Path.Combine(Path.GetTempPath(), $"brasatro_save_{Guid.NewGuid():N}.rgb16");
         try
         {
-            var answer = await AskAsync(Render("save", path, bounds, lut, output));
+            var answer = await AskAsync(RenderRequest("save", path, bounds, lut, output));
             int width = answer.GetProperty("width").GetInt32(), height = answer.GetProperty("height").GetInt32();
             var bytes = await File.ReadAllBytesAsync(output);
             if (bytes.Length != width * height * 3 * sizeof(ushort))
@@ -140,7 +140,7 @@ public sealed class GpuWorkerClient : IAsyncDisposable
     public async ValueTask DisposeAsync() => await StopAsync();
 
     /// <summary>A render request: the frame, the stretch that puts its bounds on tone 0..1 and the print table, as the in-process library takes them.</summary>
-    private static JsonObject Render(string op, string path, DensityBounds bounds, PrintLut lut, string output)
+    private static JsonObject RenderRequest(string op, string path, DensityBounds bounds, PrintLut lut, string output)
     {
         var (r, g, b) = PrintLut.Stretch(bounds);
         return new JsonObject

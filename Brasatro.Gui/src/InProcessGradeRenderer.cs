@@ -2,7 +2,7 @@ using Avalonia.Media.Imaging;
 using Brasatro.Core.ColorTransform;
 using Brasatro.Imaging;
 namespace Brasatro.Gui;
-/// <summary>Probes the native <c>ur_gpu</c> library once and, when it loads, owns a device and renders with it. Creating the device is also a GPU-capability probe, not just a library probe - a failure there is reported, not swallowed.</summary>
+/// <summary>Probes the native <c>brasatro_gpu</c> library once and, when it loads, owns a device and renders with it. Creating the device is also a GPU-capability probe, not just a library probe - a failure there is reported, not swallowed.</summary>
 public sealed class InProcessGradeRenderer : IGradeRenderer, IDisposable
 {
     private readonly object _lock = new();

@@ -37,7 +37,7 @@ public static class PipelineRunner
     });
 
     /// <summary>
-    /// Detect the calibration patches from the pristine buffer, using the default
+    /// Analyses the pristine buffer - film base, interior and density bounds - using the default
     /// frame geometry.
     /// </summary>
     public static Task<AnalyzeResult> AnalyzeAsync(PixelBuffer pristine) => Task.Run(() =>

@@ -11,11 +11,8 @@ internal static class PreviewBitmap
 {
     public static WriteableBitmap Create(int width, int height)
     {
-        var vector = new Vector(96, 96);
-        var pixelFormat = PixelFormat.Rgba8888;
         // Opaque matches Write, which always sets alpha to 255.
-        var alphaFormat = AlphaFormat.Opaque;
-        return new WriteableBitmap(new PixelSize(width, height), vector, pixelFormat, alphaFormat);
+        return new WriteableBitmap(new PixelSize(width, height), new Vector(96, 96), PixelFormat.Rgba8888, AlphaFormat.Opaque);
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
