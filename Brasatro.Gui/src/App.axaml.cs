@@ -10,13 +10,13 @@ public class App : Avalonia.Application
     {
         // Desktop is checked first; when neither lifetime is present, no window or view is
         // created.
-        if ((ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime) is {} c)
+        if (ApplicationLifetime is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime desktop)
         {
-            c.MainWindow = new MainWindow();
+            desktop.MainWindow = new MainWindow();
         }
-        else if ((ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.ISingleViewApplicationLifetime) is {} s)
+        else if (ApplicationLifetime is Avalonia.Controls.ApplicationLifetimes.ISingleViewApplicationLifetime singleView)
         {
-            s.MainView = new MainView();
+            singleView.MainView = new MainView();
         }
         base.OnFrameworkInitializationCompleted();
     }

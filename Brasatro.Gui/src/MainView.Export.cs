@@ -1,6 +1,4 @@
 using System;
-using System.Buffers;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
@@ -9,23 +7,15 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using Avalonia.Platform;
-using SkiaSharp;
 using Brasatro.Core.ColorTransform;
 using Brasatro.Core.Licensing;
 using Brasatro.Licensing;
-using Button = Avalonia.Controls.Button;
-using Control = Avalonia.Controls.Control;
-using ListBox = Avalonia.Controls.ListBox;
-using Panel = Avalonia.Controls.Panel;
-using SolidColorBrush = Avalonia.Media.SolidColorBrush;
-using Window = Avalonia.Controls.Window;
 
 namespace Brasatro.Gui;
 
 public partial class MainView : UserControl
 {
-    // a label plus its slider
+    // a slider plus its value readout
     private sealed record Readout(Slider Slider, TextBlock Text, string Format, bool AutoAtDetent);
     // a contact cell's controls
     private sealed record ContactCellView(Border Container, Image Picture, TextBlock Number,
@@ -147,11 +137,11 @@ public partial class MainView : UserControl
             host.Closed += (_, _) => dialog.Close(null);
             // Not awaited yet, because the answer arrives through dialog.Answer while the window
             // is still open.
-            var owner = host.ShowDialog(window);
+            var dialogClosed = host.ShowDialog(window);
             T? answer = await dialog.Answer;
             host.Close();
             // Waits for the modal window to finish closing before handing back the answer.
-            await owner;
+            await dialogClosed;
             return answer;
         }
         OverlayFrame.Child = dialog;

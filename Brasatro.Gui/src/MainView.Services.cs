@@ -1,6 +1,4 @@
 using System;
-using System.Buffers;
-using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia;
@@ -11,7 +9,6 @@ using Avalonia.Threading;
 using Brasatro.Core;
 using Brasatro.Core.Licensing;
 using Brasatro.Imaging;
-using Velopack;
 
 namespace Brasatro.Gui;
 
@@ -182,15 +179,15 @@ public partial class MainView : UserControl
     /// </summary>
     private async Task CheckForUpdateAsync()
     {
-        var installing = await _updater.StageUpdateAsync();
+        var stagedVersion = await _updater.StageUpdateAsync();
         // A window closed during the download gets no text set on it.
-        if (installing is null || _closed)
+        if (stagedVersion is null || _closed)
         {
             return;
         }
 
         UpdateText.Foreground = StatusBusyBrush;
-        UpdateText.Text = "Version " + installing + " downloaded. It will be applied when you quit.";
+        UpdateText.Text = "Version " + stagedVersion + " downloaded. It will be applied when you quit.";
         UpdateText.IsVisible = true;
     }
 

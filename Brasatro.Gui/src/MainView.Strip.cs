@@ -119,10 +119,10 @@ public partial class MainView : UserControl
         if (!_live || _frame is not { } frame || !ReferenceEquals(_liveFrame, frame) || !LivePrint.HasPicture)
             return false;
 
-        var tuning = Stopwatch.StartNew();
+        var stopwatch = Stopwatch.StartNew();
         var parameters = frame.Analysis.Resolve(CurrentAdjustments());
         LivePrint.Parameters = parameters;
-        ApplyPicture(null, parameters, tuning.Elapsed.TotalMilliseconds);
+        ApplyPicture(null, parameters, stopwatch.Elapsed.TotalMilliseconds);
         return true;
     }
 

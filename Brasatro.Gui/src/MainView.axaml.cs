@@ -25,7 +25,7 @@ namespace Brasatro.Gui;
 // The view behind the main window: builds every render and loads every file
 // off the UI thread, debounces live slider input, and draws both the live
 // preview and the Contact Strip.
-public partial class MainView : Avalonia.Controls.UserControl
+public partial class MainView : UserControl
 {
     private readonly DispatcherTimer _debounceTimer;
 
@@ -141,10 +141,9 @@ public partial class MainView : Avalonia.Controls.UserControl
         }
         ShowReadouts();
         ResetButton.Click += (_, _) => ResetAdjustments();
-        // Double-tapping a slider restores its automatic value: exposure takes the second item of
-        // the measured pair, contrast the first.
-        ExposureSlider.DoubleTapped += (_, _) => RetakeAuto(ExposureSlider, auto => auto.Item2);
-        ContrastSlider.DoubleTapped += (_, _) => RetakeAuto(ContrastSlider, auto => auto.Item1);
+        // Double-tapping a slider restores its automatic value, retaken for the current adjustments.
+        ExposureSlider.DoubleTapped += (_, _) => RetakeAuto(ExposureSlider, auto => auto.Exposure);
+        ContrastSlider.DoubleTapped += (_, _) => RetakeAuto(ContrastSlider, auto => auto.Contrast);
 
         RotateLeftButton.Click += async (_, _) => await TurnAsync(g => g.RotatedCounterClockwise());
         RotateRightButton.Click += async (_, _) => await TurnAsync(g => g.RotatedClockwise());
@@ -209,7 +208,7 @@ public partial class MainView : Avalonia.Controls.UserControl
 
     // Decoded frames are held up to sixteen GiB.
     private static DensityCache NewDensityCache() =>
-        new(null, null, null, 16L * 1024 * 1024 * 1024);
+        new(null, null, null, DensityCache.CeilingBytes);
 
     private void StartPlatform()
     {

@@ -507,8 +507,8 @@ public partial class MainView : UserControl
         SliderDetent.SetDetent(slider, 0);
     }
 
-    /// <summary>The nine sliders with their numeric readouts and formats, shared by <see cref="ShowReadouts"/>
-    /// and <see cref="ApplyAdjustments"/> so model values and displayed numbers always agree.</summary>
+    /// <summary>The nine sliders with their numeric readouts and formats, shared by the constructor and
+    /// <see cref="ShowReadouts"/> so model values and displayed numbers always agree.</summary>
     Readout[] Readouts =>
         [
             new(BaseRedSlider, BaseRedValue, Hundredths, true),
@@ -636,15 +636,15 @@ public partial class MainView : UserControl
         catch (Exception failed)
         {
             // A stale failure shows nothing; only a turn still current reports an error.
-            var remaining = _state.EndTurn(epoch, turned: false);
+            var stillCurrent = _state.EndTurn(epoch, turned: false);
             PaintDock();
-            if (remaining) RenderFailed(failed.Message);
+            if (stillCurrent) RenderFailed(failed.Message);
             return;
         }
 
-        var completed = _state.EndTurn(epoch, turned: true);
+        var turnCurrent = _state.EndTurn(epoch, turned: true);
         PaintDock();
-        if (!completed)
+        if (!turnCurrent)
         {
             // If the roll closed or changed during the turn, the result is dropped.
             if (_session != session || _frame is not { } meanwhile) return;
@@ -782,7 +782,7 @@ public partial class MainView : UserControl
         var preview = _state.BeginPreview();
         var frame = _frame!;
 
-        var traced = System.Diagnostics.Stopwatch.StartNew();
+        var bakeTimer = System.Diagnostics.Stopwatch.StartNew();
         PrintShader? baked = null;
 
         // The bake runs again only for a new frame or when the live picture has been lost;
@@ -803,7 +803,7 @@ public partial class MainView : UserControl
             }
         }
 
-        var bakeMs = traced.Elapsed.TotalMilliseconds;
+        var bakeMs = bakeTimer.Elapsed.TotalMilliseconds;
 
         // A stale bake is released rather than shown, so a later frame's picture is never
         // overwritten.
@@ -813,21 +813,21 @@ public partial class MainView : UserControl
             return false;
         }
 
-        var tuning = frame.Analysis.Resolve(CurrentAdjustments());
+        var parameters = frame.Analysis.Resolve(CurrentAdjustments());
         if (baked is not null)
         {
-            LivePrint.Show(baked, tuning);
+            LivePrint.Show(baked, parameters);
             _liveFrame = frame;
             Console.WriteLine($"[Render] live {baked.Width}x{baked.Height} built in {bakeMs:F1}ms");
         }
         else
         {
-            LivePrint.Parameters = tuning;
+            LivePrint.Parameters = parameters;
         }
 
         // There is no bitmap in live mode; the time passed is the bake time, which is near zero on
         // a plain tick.
-        ApplyPicture(null, tuning, bakeMs);
+        ApplyPicture(null, parameters, bakeMs);
         return true;
     }
 }

@@ -111,7 +111,7 @@ public sealed class RollSession : ISession, IDisposable, IDensityFileSource
         DensityCache? cache = null,
         int residentBufferLimit = DefaultResidentBufferLimit,
         int proxyLongEdgeCap = 2560,
-        int contactLongEdgeCap = 512) =>
+        int contactLongEdgeCap = ContactFrame.LongEdgeCap) =>
         Task.Run(async () =>
         {
             // On success the session owns this access and releases it in Dispose. Any failure
@@ -333,7 +333,7 @@ public sealed class RollSession : ISession, IDisposable, IDensityFileSource
         {
             Task[] pending;
             lock (_gate)
-                pending = _inFlight.Values.Cast<Task>().Append(_prefetch)
+                pending = _inFlight.Values.Append(_prefetch)
                     .Where(task => !task.IsCompleted)
                     .ToArray();
             if (pending.Length == 0) return;
@@ -379,14 +379,14 @@ public sealed class RollSession : ISession, IDisposable, IDensityFileSource
         _index = index;
         lock (_gate)
             Trim(index);
-        var completePrefetch = PrefetchNeighboursAsync();
+        var prefetch = PrefetchNeighboursAsync();
         lock (_gate)
         {
             // Prefetches are chained rather than replaced, so WhenIdleAsync waits for every
             // earlier round as well as this one.
             _prefetch = _prefetch.IsCompleted
-                ? completePrefetch
-                : Task.WhenAll(_prefetch, completePrefetch);
+                ? prefetch
+                : Task.WhenAll(_prefetch, prefetch);
         }
         return load;
     }
@@ -464,7 +464,7 @@ public sealed class RollSession : ISession, IDisposable, IDensityFileSource
     // A frame's decoded, corrected image, resident or disk-cached or decoded fresh.
     async Task<RollFrameLoad> NativeAsync(int index, CancellationToken cancellationToken)
     {
-        Task<RollFrameLoad> CompleteBuild;
+        Task<RollFrameLoad> build;
         lock (_gate)
         {
             if (_resident.TryGetValue(index, out var hit))
@@ -477,25 +477,25 @@ public sealed class RollSession : ISession, IDisposable, IDensityFileSource
             // Without this both builds read the native buffer, decide it is not
             // there, and write it.
             if (_inFlight.TryGetValue(index, out var pending))
-                CompleteBuild = pending;
+                build = pending;
             else
             {
                 // The build is registered in `_inFlight` under the same lock that found no entry,
                 // so a second caller for this index always sees it and awaits it instead of
                 // starting another decode. `Task.Run` keeps the caller's lock from covering any of
                 // BuildAsync's synchronous work.
-                CompleteBuild = Task.Run(() => BuildAsync(index));
-                _inFlight[index] = CompleteBuild;
+                build = Task.Run(() => BuildAsync(index));
+                _inFlight[index] = build;
                 // The continuation removes the entry whether the build succeeded, failed or
                 // faulted. It runs on the default scheduler, outside the caller's context.
-                CompleteBuild.ContinueWith(
+                build.ContinueWith(
                     finished => Settle(index, finished), TaskScheduler.Default);
             }
         }
 
         // Cancelling here abandons only this wait. The shared build keeps running, so another
         // waiter or a prefetch still gets its result, and on success it is made resident anyway.
-        return await CompleteBuild.WaitAsync(cancellationToken);
+        return await build.WaitAsync(cancellationToken);
     }
 
     async Task<RollFrameLoad> BuildAsync(int index)

@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Numerics;
 using System.Text.Json;
 using Brasatro.Core;
 using Brasatro.Core.ColorTransform;
@@ -89,7 +87,7 @@ public sealed class RollFrame
     public string Path { get; }
     public string FileName { get; }
     public FrameAnalysis Analysis { get; }
-    /// <summary>The rebate measurement, when there was one to make.</summary>
+    /// <summary>The frame at contact-print size, for the strip; null when the opening pass skipped it.</summary>
     public ContactFrame? Contact { get; }
     public FrameAdjustments Adjustments { get; internal set; }
     public (double Contrast, double Exposure) Auto { get; internal set; }
