@@ -102,12 +102,11 @@ public sealed partial class DensityCache
         using var held = Hold(path);
         try
         {
-            var pair = await new NormalizedFrameLoader().LoadDensityAsync(path);
-            var result = pair.Density;
+            var density = (await new NormalizedFrameLoader().LoadDensityAsync(path)).Density;
             var (width, height) = key.Dimensions;
             // Long arithmetic keeps width*height*3 from overflowing. A 6000x4000 key expects
             // 72,000,000 floats.
-            if (result.Length != (long)width * height * 3)
+            if (density.Length != (long)width * height * 3)
             {
                 return null;
             }
@@ -121,7 +120,7 @@ public sealed partial class DensityCache
                 // The refresh only orders eviction; the read itself succeeded
             }
 
-            return result;
+            return density;
         }
         catch (Exception)
         {

@@ -107,14 +107,14 @@ public static class RollOpeningPass
                 }
 
                 // The increment happens under the lock, so reported counts rise one at a time with
-                // no repeats. Each frame is counted once: skipped frames are counted in Frame,
+                // no repeats. Each frame is counted once: skipped frames are counted in DecodeFrame,
                 // kept ones by the caller.
                 options.Progress?.Report(new RollPassProgress(++completed, count));
             }
         }
 
         // Decodes one frame; a file the loader turns away is recorded as skipped and comes back null.
-        async Task<PixelBuffer?> Frame(int i, CancellationToken token)
+        async Task<PixelBuffer?> DecodeFrame(int i, CancellationToken token)
         {
             try
             {
@@ -155,7 +155,7 @@ public static class RollOpeningPass
                     return;
                 }
 
-                var buffer = await Frame(i, token);
+                var buffer = await DecodeFrame(i, token);
 
                 if (buffer is null)
                 {
@@ -170,18 +170,18 @@ public static class RollOpeningPass
                     return;
                 }
 
-                if (await Check(i, buffer, correction))
+                if (await CorrectAndAnalyse(i, buffer, correction))
                 {
                     Advance(null);
                     return;
                 }
 
                 // Wind the bound back to here only while this is still the lowest failure seen.
-                int e = Volatile.Read(ref lowestFailure);
-                while (i < e)
+                int lowest = Volatile.Read(ref lowestFailure);
+                while (i < lowest)
                 {
-                    Interlocked.CompareExchange(ref lowestFailure, i, e);
-                    e = Volatile.Read(ref lowestFailure);
+                    Interlocked.CompareExchange(ref lowestFailure, i, lowest);
+                    lowest = Volatile.Read(ref lowestFailure);
                 }
             });
         }
@@ -287,10 +287,10 @@ public static class RollOpeningPass
             {
                 if (i < count)
                 {
-                    // A null return was already counted as skipped inside Frame, so only decoded
+                    // A null return was already counted as skipped inside DecodeFrame, so only decoded
                     // frames advance here. In this mode progress reaches Total once decoding ends,
                     // before any analysis.
-                    buffers[i] = await Frame(i, token);
+                    buffers[i] = await DecodeFrame(i, token);
                     if (buffers[i] is not null)
                     {
                         Advance(null);
@@ -339,7 +339,7 @@ public static class RollOpeningPass
 
                 // The outcome is not used here. Failures sit in calibrationFailures and are
                 // settled in Pool. Unlike the ahead mode, every decoded frame is still analysed.
-                await Check(i, buffer, calibration);
+                await CorrectAndAnalyse(i, buffer, calibration);
                 // Dropping the reference lets the frame's pixels be collected once onFrame has
                 // returned.
                 buffers[i] = null;
@@ -350,7 +350,7 @@ public static class RollOpeningPass
 
         // Corrects the frame in place and analyses it; a frame that cannot be corrected or analysed
         // is recorded as a calibration failure, any other is handed to onFrame.
-        async Task<bool> Check(int i, PixelBuffer buffer, Brasatro.Core.ColorTransform.FlatFieldCorrection? correction)
+        async Task<bool> CorrectAndAnalyse(int i, PixelBuffer buffer, Brasatro.Core.ColorTransform.FlatFieldCorrection? correction)
         {
             Brasatro.Core.ColorTransform.FrameAnalysis analysis;
 

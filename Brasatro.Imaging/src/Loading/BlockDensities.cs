@@ -63,8 +63,7 @@ public sealed record BlockDensities(
     /// </summary>
     public JsonObject ToJson(string osBuild) => new()
     {
-        ["fixture"] = "FUJIFILM X-T5, DSCF4868.RAF via Adobe DNG Converter, "
-            + "CFA crop 360x360 at (6078, 2322)",
+        ["fixture"] = CoreImageDriftCheck.FixtureProvenance,
         ["macos-build"] = osBuild,
         ["block"] = Block,
         ["width"] = Width,

@@ -10,7 +10,7 @@ namespace Brasatro.Imaging.Loading;
 
 /// <summary>
 /// The regression that would turn the next OS's renderer change into data, not
-/// a mystery (ADR 0011). A fixed 360x360 Fuji CFA crop lives in the assembly;
+/// a mystery. A fixed 360x360 Fuji CFA crop lives in the assembly;
 /// this process decodes it through the loader once and compares the block
 /// densities with the shipped JSON. A block over <see cref="Tolerance"/>
 /// density is reported, once per process.

@@ -9,7 +9,7 @@ namespace Brasatro.Imaging.Loading;
 /// <summary>
 /// The platform RAW converter loader, for the models its OS supports. It
 /// declines a RAW whose camera has no Camera Transform or that this OS's
-/// Core Image does not support (ADR 0011).
+/// Core Image does not support.
 /// </summary>
 public sealed class CoreImageLoader : IImageLoader
 {
@@ -54,7 +54,7 @@ public sealed class CoreImageLoader : IImageLoader
 
     /// <summary>
     /// The OS+build string: a key component, so an OS update is a full cache
-    /// invalidation and never a mix of two renderers (ADR 0011).
+    /// invalidation and never a mix of two renderers.
     /// </summary>
     public static string OsBuild => Os + " " + Build;
 
@@ -137,7 +137,7 @@ public sealed class CoreImageLoader : IImageLoader
 
     /// <summary>
     /// Decode <paramref name="path"/> to linear floats with no Camera
-    /// Transform, for the fixture regression (ADR 0011).
+    /// Transform, for the fixture regression.
     /// </summary>
     public static (int Width, int Height, float[] Rgb) LoadUntransformed(string path)
     {
@@ -234,23 +234,23 @@ public sealed class CoreImageLoader : IImageLoader
             throw UnsupportedRaw.Exception(path, Decoder, null);
         }
 
-        if (!_transforms.Cameras.TryGetValue(raw, out CameraTransformEntry? transform))
+        if (!_transforms.Cameras.TryGetValue(raw, out CameraTransformEntry? entry))
         {
             throw new IOException(
                 $"'{path}' is from a {raw}, which has no Camera Transform for {Decoder}");
         }
 
-        if (!SupportedModels.Contains(transform.CoreImageModel))
+        if (!SupportedModels.Contains(entry.CoreImageModel))
         {
             throw new IOException(
                 $"'{path}' is from a {raw}, which {Decoder} does not support");
         }
 
-        return transform.Transform;
+        return entry.Transform;
     }
 
-    // The pinned set must be exactly what the dylib reports it applied
-    // (ADR 0011): a key that silently doesn't apply would turn the decode
+    // The pinned set must be exactly what the dylib reports it applied:
+    // a key that silently doesn't apply would turn the decode
     // version into a lie.
     private static void Apply(nint handle, CoreImageLooks looks)
     {

@@ -55,5 +55,5 @@ public sealed record CoreImageLooks(
     /// </summary>
     internal IEnumerable<(string, string)> Settings =>
         DecodeSettings.FieldsOf(this, typeof(CoreImageLooks), "").Select(look => (
-            Regex.Replace(look.Item1, "(?<!^)([A-Z])", "-$1").ToLowerInvariant(), look.Item2));
+            Regex.Replace(look.Field, "(?<!^)([A-Z])", "-$1").ToLowerInvariant(), look.Value));
 }

@@ -5,13 +5,13 @@ using System.Runtime.InteropServices;
 namespace Brasatro.Imaging.Loading;
 
 /// <summary>
-/// P/Invoke to the small C dylib that wraps Core Image only (ADR 0011). Every
+/// P/Invoke to the small C dylib that wraps Core Image only. Every
 /// entry's buffers follow the dylib's fixed contract: NUL-terminated UTF-8
 /// text, pixels as R,G,B,A float32 rows.
 /// </summary>
 internal static partial class CoreImageNative
 {
-    private const string Library = "brasatro_coreimage";
+    private const string Library = SwiftLibrary.Name;
 
     /// <summary>
     /// True when this machine can use Core Image: it runs macOS or iOS, and

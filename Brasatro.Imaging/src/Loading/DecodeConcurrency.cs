@@ -9,18 +9,18 @@ public static class DecodeConcurrency
 {
     /// <summary>
     /// The memory one decode is budgeted (256 MiB): a peak scales with
-    /// in-flight decodes rather than resident ones (ADR 0017).
+    /// in-flight decodes rather than resident ones.
     /// </summary>
     public const long FootprintBytes = 256L << 20;
 
     /// <summary>
-    /// Never fewer on a desktop host, whatever memory reports (ADR 0029).
+    /// Never fewer on a desktop host, whatever memory reports.
     /// </summary>
     public const int Minimum = 2;
 
     /// <summary>
     /// Decodes may use this fraction (one half) of a host's available memory,
-    /// so every other memoryful thing has room to share (ADR 0029).
+    /// so every other memoryful thing has room to share.
     /// </summary>
     private const int MemoryShare = 2;
 

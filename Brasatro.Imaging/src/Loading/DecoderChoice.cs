@@ -79,12 +79,12 @@ public static class DecoderChoice
 	{
 		// Materialised once, because Decide and the All below both enumerate it. An array is
 		// reused as it is.
-		var eligible = files as string[] ?? [.. files];
-		var decision = Decide(eligible, forced, facts);
+		var rollFiles = files as string[] ?? [.. files];
+		var decision = Decide(rollFiles, forced, facts);
 		// Names the standard reader only when every file is standard. An empty list or a mixed
 		// roll names the raw decoder, e.g. [a.tif, b.JPG] gives the reader, [a.tif, b.nef] the
 		// decoder.
-		var standardReader = eligible.Length > 0 && eligible.All(IsStandard)
+		var standardReader = rollFiles.Length > 0 && rollFiles.All(IsStandard)
 			? $"{facts.StandardReader} (no raw decoder needed)" : null;
 		// Both branches go through Route, so standard files reach NewStandardLoader whichever
 		// decoder wins.

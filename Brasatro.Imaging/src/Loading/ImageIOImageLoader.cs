@@ -70,7 +70,7 @@ public sealed class ImageIOImageLoader : IImageLoader
 
 internal static partial class ImageIONative
 {
-    private const string Library = "brasatro_coreimage";
+    private const string Library = SwiftLibrary.Name;
 
     /// <summary>Whether the bridge library is present and exports what this loader calls.</summary>
     public static bool IsAvailable => Loads.Value;

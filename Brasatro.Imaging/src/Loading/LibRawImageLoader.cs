@@ -122,8 +122,8 @@ public sealed class LibRawImageLoader : IImageLoader
 
         // 16 bytes, one int and four ushorts and a uint, so the samples begin at offset 16.
         var size = Marshal.SizeOf<LibRawNative.ProcessedImage>();
-        var width = (int)processed.Width;
-        var height = (int)processed.Height;
+        int width = processed.Width;
+        int height = processed.Height;
         // For example, 6000×4000 gives 72,000,000 samples.
         var rgb = new ushort[width * height * 3];
 

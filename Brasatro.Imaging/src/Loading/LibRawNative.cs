@@ -26,9 +26,9 @@ internal sealed partial class LibRawNative
     private static extern void omp_set_num_threads(int threads);
 
     /// <summary>Loaded lazily, on first use; null where no library binds.</summary>
-    public static LibRawNative? Shared => shared.Value;
+    public static LibRawNative? Shared => _shared.Value;
 
-    public static LibRawNative? Static => @static.Value;
+    public static LibRawNative? Static => _static.Value;
 
     /// <summary>
     /// Tried in order, so the bare name wins over the Homebrew paths, then the versioned sonames,
@@ -133,8 +133,8 @@ internal sealed partial class LibRawNative
     /// <summary>
     /// Bound once per process; a null result is cached, so a failed lookup is not retried.
     /// </summary>
-    private static readonly Lazy<LibRawNative?> shared = new(() => Bind("libraw_r", SharedHandle(), true));
-    private static readonly Lazy<LibRawNative?> @static = new(() => Bind(StaticLibrary, StaticHandle(), false));
+    private static readonly Lazy<LibRawNative?> _shared = new(() => Bind("libraw_r", SharedHandle(), true));
+    private static readonly Lazy<LibRawNative?> _static = new(() => Bind(StaticLibrary, StaticHandle(), false));
 
     [StructLayout(LayoutKind.Sequential)]
     public struct ProcessedImage

@@ -45,12 +45,12 @@ public sealed class MagickRawImageLoader : IImageLoader
 
         var settings = new MagickReadSettings();
 
-        ((MagickSettings)settings).SetDefine(MagickFormat.Dng, "no-auto-bright", DecodeSettings.Format(noAutoBright));
-        ((MagickSettings)settings).SetDefine(MagickFormat.Dng, "output-color", DecodeSettings.Format(outputColor));
-        ((MagickSettings)settings).SetDefine(MagickFormat.Dng, "interpolation-quality", DecodeSettings.Format(demosaicQuality));
+        settings.SetDefine(MagickFormat.Dng, "no-auto-bright", DecodeSettings.Format(noAutoBright));
+        settings.SetDefine(MagickFormat.Dng, "output-color", DecodeSettings.Format(outputColor));
+        settings.SetDefine(MagickFormat.Dng, "interpolation-quality", DecodeSettings.Format(demosaicQuality));
 
         //Leaves the channels unscaled by the camera's white balance.
-        ((MagickSettings)settings).SetDefine(MagickFormat.Dng, "use-camera-wb", "false");
+        settings.SetDefine(MagickFormat.Dng, "use-camera-wb", "false");
 
         return settings;
     }

@@ -18,7 +18,7 @@ internal static class NativeResolver
 
     private static IntPtr Resolve(string name, Assembly assembly, DllImportSearchPath? searchPath) => name switch
     {
-        "brasatro_coreimage" => SwiftLibrary.Handle(),
+        SwiftLibrary.Name => SwiftLibrary.Handle(),
         _ => LibRawNative.Resolve(name),
     };
 }

@@ -42,7 +42,7 @@ public sealed class NormalizedFrameLoader
 
  private async Task<(int width, int height)> ReadHeaderAsync(FileStream stream)
  {
- byte[] header = new byte[16];
+ byte[] header = new byte[NormalizedFrameFormat.HeaderSize];
  await stream.ReadExactlyAsync(header);
 
  uint magic = BinaryPrimitives.ReadUInt32LittleEndian(header[..4]);
@@ -66,15 +66,15 @@ public sealed class NormalizedFrameLoader
  {
  // Computed in long so large dimensions cannot overflow int: 6000x4000 gives 72,000,000 floats and
  // 288,000,000 bytes.
- long pixelCountLong = (long)width * height * 3;
- long expectedBytesLong = pixelCountLong * 4; // 3 floats per pixel * 4 bytes per float
+ long floatCountLong = (long)width * height * 3;
+ long expectedBytesLong = floatCountLong * 4; // 4 bytes per float
  if (expectedBytesLong > Array.MaxLength)
  throw new InvalidOperationException($"invalid dimensions: {width}x{height}");
 
- int pixelCount = (int)pixelCountLong;
+ int floatCount = (int)floatCountLong;
  int expectedBytes = (int)expectedBytesLong;
 
- float[] density = new float[pixelCount];
+ float[] density = new float[floatCount];
  // Decodes straight into the float array's bytes, so the payload is read as floats in the host's
  // byte order.
  int decodedBytes = LZ4Codec.Decode(compressed, MemoryMarshal.AsBytes(density.AsSpan()));

@@ -22,11 +22,11 @@ internal static class RawContainer
  /// <summary>
  /// SubIFD and Exif IFD pointers, whose targets are walked as further directories.
  /// </summary>
- private static readonly ushort[] Pointers = [330, 34665];
+ private static readonly ushort[] IfdPointers = [330, 34665];
  /// <summary>
  /// Only these tags have their values read; all others are skipped.
  /// </summary>
- private static readonly HashSet<ushort> Read = [.. Ranges.SelectMany(range => new ushort[] { range.Pointers, range.Lengths }), .. Pointers];
+ private static readonly HashSet<ushort> TagsRead = [.. Ranges.SelectMany(range => new ushort[] { range.Pointers, range.Lengths }), .. IfdPointers];
 
  /// <summary>
  /// Returns null when the file is complete or its format is not recognized. Otherwise returns a
@@ -100,7 +100,7 @@ internal static class RawContainer
  {
  var entry = bytes.AsSpan(2 + i * 12, 12);
  ushort tag = order.Ushort(entry);
- if (!Read.Contains(tag))
+ if (!TagsRead.Contains(tag))
  continue;
  int width = TypeWidth(order.Ushort(entry[2..]));
  // An int times a uint is computed as long, so a huge count cannot overflow.
@@ -110,8 +110,7 @@ internal static class RawContainer
  // Values of up to four bytes sit in the entry's own value field instead of at an offset.
  if (length <= 4)
  {
- var inline = entry.Slice(8, (int)length);
- data = inline.ToArray();
+ data = entry.Slice(8, (int)length).ToArray();
  }
  else if (!file.TryRead(at, length, out data))
  return file.PastEnd(at + length, $"tag {tag}");
@@ -123,7 +122,7 @@ internal static class RawContainer
  for (int j = 0; j < Math.Min(starts.Length, lens.Length); j++)
  if (starts[j] + (long)lens[j] > file.Length)
  return file.PastEnd((long)starts[j] + lens[j], part);
- foreach (ushort tag in Pointers)
+ foreach (ushort tag in IfdPointers)
  if (values.TryGetValue(tag, out var targets))
  foreach (uint target in targets)
  queue.Enqueue((target, true));
@@ -162,20 +161,20 @@ internal static class RawContainer
  if (!file.TryRead(position, size, out var header))
  return file.PastEnd(position + size, "box header");
  long length = BinaryPrimitives.ReadUInt32BigEndian(header);
- int header_size = 8;
+ int headerSize = 8;
  // Size 1 means a 64-bit size follows the type. Size 0 means the box runs to the end of the file.
  if (length == 1)
  {
  if (!file.TryRead(position + 8, 8, out var extended))
  return file.PastEnd(position + 16, "box header");
  length = (long)BinaryPrimitives.ReadUInt64BigEndian(extended);
- header_size = 16;
+ headerSize = 16;
  }
  else if (length == 0)
  length = file.Length - position;
  // This also rejects 64-bit sizes that turn negative when cast, and it guarantees that position
  // advances on every pass.
- if (length < header_size)
+ if (length < headerSize)
  return $"a box at 0x{position:x} is {length} bytes long";
  media |= header.AsSpan(4, 4).SequenceEqual("mdat"u8);
  if (position + length > file.Length)

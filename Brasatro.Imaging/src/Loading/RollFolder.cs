@@ -58,15 +58,15 @@ public sealed record RollFolder(string Folder, IReadOnlyList<string> FrameFiles,
  // concurrently on the thread pool.
  if (loader.DecodesInParallel)
  {
- var flatFirst = await loader.LoadAsync(FlatFieldPath, decode);
+ var flat = await loader.LoadAsync(FlatFieldPath, decode);
  var dark = await loader.LoadAsync(DarkFramePath, decode);
- return FlatFieldCorrection.Compute(flatFirst, dark);
+ return FlatFieldCorrection.Compute(flat, dark);
  }
- var loaded = Task.Run(() => loader.LoadAsync(FlatFieldPath, decode));
- var darkFrame = Task.Run(() => loader.LoadAsync(DarkFramePath, decode));
- var flat = await loaded;
- var dark_frame = await darkFrame;
- return FlatFieldCorrection.Compute(flat, dark_frame);
+ var flatLoad = Task.Run(() => loader.LoadAsync(FlatFieldPath, decode));
+ var darkLoad = Task.Run(() => loader.LoadAsync(DarkFramePath, decode));
+ var flatField = await flatLoad;
+ var darkFrame = await darkLoad;
+ return FlatFieldCorrection.Compute(flatField, darkFrame);
  }
 
  private static string? Single(IReadOnlyList<string> files, string basename, string folder)

@@ -55,10 +55,10 @@ public sealed class NormalizedFrameSaver
     /// </summary>
     private async Task WriteHeaderAsync(FileStream stream, int width, int height)
     {
-        Span<byte> header = stackalloc byte[16];
+        Span<byte> header = stackalloc byte[NormalizedFrameFormat.HeaderSize];
 
-        BinaryPrimitives.WriteUInt32LittleEndian(header[0..4], 0x4E_4F_52_4D);
-        BinaryPrimitives.WriteInt32LittleEndian(header[4..8], 2);
+        BinaryPrimitives.WriteUInt32LittleEndian(header[0..4], NormalizedFrameFormat.MagicNumber);
+        BinaryPrimitives.WriteInt32LittleEndian(header[4..8], NormalizedFrameFormat.Version);
         BinaryPrimitives.WriteInt32LittleEndian(header[8..12], width);
         BinaryPrimitives.WriteInt32LittleEndian(header[12..16], height);
 

@@ -25,7 +25,7 @@ public sealed class PngImageSaver : IImageSaver
 
         image.Depth = 16;
         image.Settings.Compression = CompressionMethod.Zip;
-        // Under ImageMagick's PNG reading, 60 means zlib level 6 with filter type 0.
+        // Under ImageMagick's PNG writing, 60 means zlib level 6 with filter type 0.
         image.Quality = DeflateQuality;
 
         await image.WriteAsync(path, MagickFormat.Png48);

@@ -37,7 +37,7 @@ public sealed record PositiveFormat
     /// These ranges match the savers: ImageIO refuses every level except 6, while MagickNet takes 1
     /// through 9.
     /// </summary>
-    public static DeflateLevels TiffDeflateLevels(ImageLibrary? library = null) => ImageLibraries.OnThisPlatform(library) is ImageLibrary.ImageIO ? new(Min: 6, Max: 6) : new(Min: 1, Max: 9);
+    public static DeflateLevels TiffDeflateLevels(ImageLibrary? library = null) => ImageLibraries.OnThisPlatform(library) is ImageLibrary.ImageIO ? new(Min: ImageIOEncoding.DeflateLevel, Max: ImageIOEncoding.DeflateLevel) : new(Min: 1, Max: 9);
 
     /// <summary>
     /// The directory and only the last extension are dropped, so "scans/roll.01.dng" gives
